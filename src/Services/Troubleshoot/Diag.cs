@@ -16,6 +16,9 @@ public sealed record DiagReport(DateTime At, string Summary, IReadOnlyList<DiagI
     public int Warned => Items.Count(i => i.Status == "warn");
 }
 
+/// <summary>One checked item: ok / warn / fail / skip, what was found, and the problem it points to.</summary>
+public sealed record DiagItem(string Id, string Status, Dictionary<string, object> Facts, string? Problem);
+
 public sealed record ApiProbe(bool Reachable, string? ErrorCode, string? ServerStatus);
 public sealed record MirrorProbeResult(string Host, bool Reachable);
 

@@ -27,11 +27,11 @@ public interface IDiagEnvironment
     /// Probe write access to <paramref name="directory"/>. Reports the specific
     /// reason on failure.
     /// </summary>
-    (bool ok, string reason) CanWrite(string directory);
+    (bool ok, string? error) CanWrite(string directory);
 
     /// <summary>Version of the file at <paramref name="path"/>; null if the file is absent or unreadable.</summary>
     Version? FileVersion(string path);
-    string WebView2Version();
+    string? WebView2Version();
     bool IsAdmin { get; }
 
     /// <summary>Whether subst can be used right now for <paramref name="clientDir"/>.</summary>
