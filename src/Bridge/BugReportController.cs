@@ -115,7 +115,7 @@ public sealed class BugReportController(LauncherCore core)
         {
             // Нет числа в запросе или не положительное — отказ.
             var no = args.ValueKind == JsonValueKind.Object && args.TryGetProperty("no", out var el)
-                     && el.TryGetInt32(out var v) ? v : 0;
+                     && el.ValueKind == JsonValueKind.Number && el.TryGetInt32(out var v) ? v : 0;
             if (no <= 0) throw new LauncherException("bug_not_found", "Report number is required");
             await _core.Api.MarkBugSeenAsync(no, lifetime);
             return null;

@@ -209,7 +209,7 @@ public sealed class LauncherUpdateController : IDisposable
             if (_updater == null)
             {
                 SetState(mandatoryBreak ? "error" : "idle",
-                         mandatoryBreak ? new("update_unavailable", "Self-update is disabled") : null);
+                         mandatoryBreak ? new("update_unavailable", "Self-update is disabled", null, null) : null);
                 return;
             }
 

@@ -34,7 +34,7 @@ public sealed partial class RouteController
 
     public void Register(BridgeHost bridge, CancellationToken ct)
     {
-        bridge.RegisterAsync("route.list", async _ =>
+        bridge.RegisterAsync("route.list", async args =>
         {
             var routing = await GetRoutingAsync(ct, force: false);
             // The flag is set before the probe task starts, so the view returned just below
@@ -105,13 +105,10 @@ public sealed partial class RouteController
             return _routing;
         }
 
-        var routing = await _core.Client.GetJsonAsync<RoutingDto>("/api/client/routing", ct);
+        var routing = await _core.Api.GetRoutesAsync(ct);
         // Routes with a blank Id are dropped because Id is the measurement key and the stored
         // choice.
-        routing = new RoutingDto(
-            Routes: routing.Routes.Where(r => !string.IsNullOrWhiteSpace(r.Id)).ToList(),
-            ServerIps: routing.ServerIps,
-            ConfigUrl: routing.ConfigUrl);
+        routing.Routes = routing.Routes.Where(r => !string.IsNullOrWhiteSpace(r.Id)).ToList();
 
         _routing = routing;
         _routingAt = DateTime.UtcNow;

@@ -628,15 +628,15 @@ public sealed partial class MockApiHandler : HttpMessageHandler
                 {
                     routes = new object[]
                     {
-                        new { id = "direct", active = true, label = new { ru = "Прямое подключение", zh = "直接连接", ko = "직접 연결" }, country = "", ip = "127.0.0.1", port = 11004, patchPort = 11005, ping = 0, quality = 0 },
-                        new { id = "msk", active = false, label = new { ru = "Москва", zh = "莫斯科", ko = "모스크바" }, country = "ru", ip = "127.0.0.1", port = 21004, patchPort = 21005, ping = 9, quality = 45 },
-                        new { id = "hk", active = false, label = new { ru = "Гонконг", zh = "香港", ko = "홍콩" }, country = "cn", ip = "198.51.100.7", port = 11004, patchPort = 11005, ping = 11003, quality = 160 }
+                        new { id = "direct", direct = true, name = new { ru = "Прямое подключение", zh = "直接连接", ko = "직접 연결" }, region = "", host = "127.0.0.1", channelPort = 11004, fieldPort = 11005, probePort = 0, extraMs = 0 },
+                        new { id = "msk", direct = false, name = new { ru = "Москва", zh = "莫斯科", ko = "모스크바" }, region = "ru", host = "127.0.0.1", channelPort = 21004, fieldPort = 21005, probePort = 9, extraMs = 45 },
+                        new { id = "hk", direct = false, name = new { ru = "Гонконг", zh = "香港", ko = "홍콩" }, region = "cn", host = "198.51.100.7", channelPort = 11004, fieldPort = 11005, probePort = 11003, extraMs = 160 }
                     },
-                    recommend = new[] { "192.0.2.10" },
-                    port = 11004,
-                    patchPort = 11005,
-                    ping = 15,
-                    mode = "auto"
+                    serverIps = new[] { "192.0.2.10" },
+                    channelPort = 11004,
+                    fieldPort = 11005,
+                    autoMarginMs = 15,
+                    @default = "auto"
                 });
             case ("GET", "/api/v1/launcher/servers"):
                 return Ok(HttpStatusCode.OK, new { servers = Servers(), maintenance = Maintenance(), updatedAt = now.ToString("yyyy-MM-ddTHH:mm:ssZ") });

@@ -126,6 +126,10 @@ public static class ImageShrink
         return ms.ToArray();
     }
 
+    /// <summary>The clipboard's image (CF_DIB) as .bmp bytes; null when it holds none. Called on the UI thread.</summary>
+    public static byte[]? FromClipboard()
+        => System.Windows.Clipboard.GetData(System.Windows.DataFormats.Dib) is MemoryStream dib ? DibToBmp(dib.ToArray()) : null;
+
     /// <summary>CF_DIB bitmap to complete .bmp bytes (14-byte header in front) so that System.Drawing and WPF can read it.</summary>
     public static byte[] DibToBmp(byte[] dib)
     {
