@@ -9,7 +9,7 @@ public sealed partial class LauncherCore
     /// game language, the update gate and the route; then asks the ticket and starts the client
     /// (dry run: only logs its command line). The answer never carries the ticket.
     /// </summary>
-    private async Task<object> PlayAsync(long? gameAccountId, CancellationToken ct)
+    internal async Task<object> PlayAsync(long? gameAccountId, CancellationToken ct)
     {
         if (ClientUpdateBusy) throw new LauncherException("update_busy", "Game files are being updated");
 
@@ -57,8 +57,7 @@ public sealed partial class LauncherCore
             }
             Log.Info($"Game started for character {ticket.GameAccountId} ({lang}{(route is null ? "" : ", route " + route.Description)})");
             _bridge?.Emit("game.state", new { gameAccountId = ticket.GameAccountId, state = result.DryRun ? "ready" : "running" });
-            if (!result.DryRun && Config.MinimizeOnLaunch)
-                System.Windows.Application.Current?.Dispatcher.InvokeAsync(() => _window?.Minimize());
+            if (!result.DryRun && Config.MinimizeOnLaunch) MinimizeForGame();
             return new { gameAccountId = ticket.GameAccountId, dryRun = result.DryRun, processId = result.ProcessId, exe };
         }
         finally
@@ -66,4 +65,8 @@ public sealed partial class LauncherCore
             lock (_launching) _launching.Remove(key);
         }
     }
+
+    /// <summary>On the UI thread; kept apart so that PlayAsync itself touches no WPF type.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void MinimizeForGame() => System.Windows.Application.Current?.Dispatcher.InvokeAsync(() => _window?.Minimize());
 }
