@@ -85,5 +85,14 @@ public partial class MainWindow : Window, IWindowHost {
       await owner.WaitJs("window.__t !== null", 60000);
       return JsonSerializer.Deserialize<string>(await core.ExecuteScriptAsync("window.__t"))!;
     }
+
+    /// <summary>The open dialog in zh and ko: its text follows the language switch; then back to ru.</summary>
+    internal async Task CheckOtherLangs() {
+      foreach (var (lang, script) in new[] { ("zh", "[\\u4e00-\\u9fff]"), ("ko", "[\\uac00-\\ud7af]") }) {
+        await install_setLang(lang);
+        await owner.WaitJs($"/{script}/.test(document.querySelector('.inst-panel').textContent)", 3000);
+      }
+      await install_setLang("ru");
+    }
   }
 }

@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Windows;
 using JalsaRen.Launcher.Bridge;
-using JalsaRen.Launcher.Game;
 
 namespace JalsaRen.Launcher;
 

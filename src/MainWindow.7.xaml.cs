@@ -88,7 +88,7 @@ public partial class MainWindow : Window, IWindowHost
         }
     }
 
-    private sealed partial class InstallSelfTest
+    private sealed partial class InstallTest
     {
         public CoreWebView2 core;
 
@@ -102,7 +102,7 @@ public partial class MainWindow : Window, IWindowHost
 
         internal async Task CheckInstallStatusAsync()
         {
-            statusJson = await ayn("Bridge.call('install.status')");
+            statusJson = await EvalJson("Bridge.call('install.status')");
             using JsonDocument status = JsonDocument.Parse(statusJson);
             string mode = status.RootElement.GetProperty("mode").GetString();
             string location = status.RootElement.GetProperty("location").GetString();
@@ -144,7 +144,7 @@ public partial class MainWindow : Window, IWindowHost
             {
                 // JsonSerializer.Serialize yields a quoted, escaped string literal, so backslashes
                 // in a Windows path survive inside the script.
-                string response = await ayn("Bridge.call('install.moveClient', { dir: " + JsonSerializer.Serialize(old) + ", action: 'move' })");
+                string response = await EvalJson("Bridge.call('install.moveClient', { dir: " + JsonSerializer.Serialize(old) + ", action: 'move' })");
                 if (!response.Contains("\"moved\":true"))
                 {
                     throw new InvalidOperationException(response);
@@ -157,7 +157,7 @@ public partial class MainWindow : Window, IWindowHost
                     throw new InvalidOperationException("game was not moved");
                 }
 
-                response = await ayn("Bridge.call('install.moveClient', { dir: " + JsonSerializer.Serialize(old) + ", action: 'decline' })");
+                response = await EvalJson("Bridge.call('install.moveClient', { dir: " + JsonSerializer.Serialize(old) + ", action: 'decline' })");
                 // Declined folders are compared in normalized form, and a null list counts as not
                 // remembered.
                 if (!response.Contains("\"declined\":true") || owner._core.Config.User.DeclinedClientDirs?.Contains(InstallLocation.Normalize(old)) != true)

@@ -9,7 +9,7 @@ public partial class MainWindow
 {
     private sealed partial class JalsaRenApp
     {
-        private async Task TopupButtonLocalizedAsync()
+        internal async Task TopupButtonLocalizedAsync()
         {
             // window.__t is reset before each call so a result left by an earlier call cannot
             // satisfy the wait that follows. Top-up of 50 coins must be rejected with
@@ -21,7 +21,7 @@ public partial class MainWindow
             await ayz.WaitJs("window.__t === 'bad_url'", 5000);
         }
 
-        private async Task TroubleshootLocalizedAsync()
+        internal async Task TroubleshootLocalizedAsync()
         {
             await aza("ru");
             await core.ExecuteScriptAsync("Troubleshoot.show('client_removed', null)");

@@ -1,10 +1,13 @@
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Interop;
 using System.Windows.Media.Imaging;
+using System.Windows.Shell;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using JalsaRen.Launcher.Services;
@@ -42,12 +45,179 @@ public partial class MainWindow : Window, IWindowHost
     internal Grid Root = null!;
     internal WebView2 WebView = null!;
 
+    public MainWindow(LauncherCore core, string? selfTestDir, bool clearUiCache) : this()
+    {
+        _core = core;
+        _selfTestDir = selfTestDir!;
+        _clearUiCache = clearUiCache;
+        Title = NativeText.Title(core.Config.Language);
+    }
+
     private void InitializeComponent()
     {
+        // Frameless: the page draws the title bar; the chrome keeps the native resize frame without its border.
+        WindowStyle = WindowStyle.None;
+        WindowChrome.SetWindowChrome(this, new WindowChrome { CaptionHeight = 0, ResizeBorderThickness = new Thickness(0), GlassFrameThickness = new Thickness(0) });
+        Width = 1280;
+        Height = 800;
+        WindowStartupLocation = WindowStartupLocation.CenterScreen;
         WebView = new WebView2();
         Root = new Grid();
         Root.Children.Add(WebView);
         Content = Root;
+    }
+
+    private LauncherCore Core => _core;
+
+    /// <summary>
+    /// The browser (its data under DataDir, ui/ mapped to HostName) with the bridge attached, then
+    /// the page. A self-test run is prepared before the page starts and runs once it has loaded.
+    /// </summary>
+    private async void OnLoaded(object sender, RoutedEventArgs e)
+    {
+        var (r, g, b) = LauncherTheme.WindowBackground(_core.Config.Theme);
+        Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(r, g, b));
+        WebView.DefaultBackgroundColor = System.Drawing.Color.FromArgb(r, g, b);
+        var env = await CoreWebView2Environment.CreateAsync(null, Path.Combine(AppPaths.DataDir, "WebView2"));
+        await WebView.EnsureCoreWebView2Async(env);
+        var web = WebView.CoreWebView2;
+        // ui/ files change with an update or a rollback: no cached copy may outlive them.
+        if (_clearUiCache)
+            await web.Profile.ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds.DiskCache | CoreWebView2BrowsingDataKinds.CacheStorage);
+        web.SetVirtualHostNameToFolderMapping(HostName, AppPaths.UiDir, CoreWebView2HostResourceAccessKind.Allow);
+        web.Settings.AreDevToolsEnabled = _core.Config.Config.DevTools;
+        _bridge = new BridgeHost(web, Origin);
+        _core.Attach(_bridge, this);
+        web.WebMessageReceived += OnAccelerator;
+        if (_selfTestDir is not null)
+        {
+            PrepareSelfTest();
+            web.NavigationCompleted += StartSelfTest;
+        }
+        web.Navigate(StartUrl);
+    }
+
+    private void StartSelfTest(object? sender, CoreWebView2NavigationCompletedEventArgs e)
+    {
+        WebView.CoreWebView2.NavigationCompleted -= StartSelfTest;
+        _ = RunSelfTestAsync(_selfTestDir);
+    }
+
+    private sealed record Accelerator(string? Type, string? Key);
+
+    /// <summary>
+    /// The page's string message <c>{type:'accel', key}</c>: T moves to the next theme (saved, logged
+    /// and told to the page), R reloads the page. The bridge's own messages are objects.
+    /// </summary>
+    private void OnAccelerator(object? sender, CoreWebView2WebMessageReceivedEventArgs e)
+    {
+        if (!e.Source.StartsWith(Origin, StringComparison.OrdinalIgnoreCase))
+            return;
+        Accelerator? accel;
+        try { accel = JsonSerializer.Deserialize<Accelerator>(e.TryGetWebMessageAsString(), BridgeHost.Json); }
+        catch (Exception ex) when (ex is ArgumentException or JsonException) { return; }
+        if (accel?.Type != "accel")
+            return;
+        if (accel.Key == "T")
+        {
+            var next = LauncherTheme.All[(Array.IndexOf(LauncherTheme.All, _core.Config.Theme) + 1) % LauncherTheme.All.Length];
+            _core.Config.SetTheme(next);
+            Log.Info($"[sys] config: theme='{next}'");
+            _bridge?.Emit("app.theme", new { theme = next });
+        }
+        else if (accel.Key == "R")
+            WebView.CoreWebView2.Reload();
+    }
+
+    private void OnClosing(object? sender, CancelEventArgs e)
+    {
+        _toast?.Dispose();
+        _toast = null;
+        if (_webViewDisposed)
+            return;
+        _webViewDisposed = true;
+        WebView.Dispose();
+    }
+
+    public string? PickFolder(string? title, string? initialDir)
+    {
+        var dialog = new Microsoft.Win32.OpenFolderDialog { Title = title ?? string.Empty, InitialDirectory = initialDir ?? string.Empty };
+        return dialog.ShowDialog(this) == true ? dialog.FolderName : null;
+    }
+
+    public bool Notify(string title, string body, string tag)
+    {
+        _toast ??= new TrayToast(Title, clickedTag =>
+        {
+            ActivateFromOtherInstance();
+            _bridge?.Emit("app.notifyClicked", new { tag = clickedTag });
+        });
+        return _toast.Show(title, body, tag);
+    }
+
+    public void Minimize()
+    {
+        // PlayAsync minimizes for a started client; only then does the last client's exit bring the window back.
+        _minimizedForGame = _core.Game.RunningAccountIds().Length > 0;
+        WindowState = WindowState.Minimized;
+    }
+
+    // After the bridge call has answered: the WebView goes away with the window.
+    public void CloseWindow() => Dispatcher.InvokeAsync(Close);
+
+    public void BeginDrag() => ArmDrag(2 /* HTCAPTION */);
+
+    /// <summary>The page's edge names in the order of their hit-test codes, HTLEFT (10) to HTBOTTOMRIGHT (17).</summary>
+    private static readonly string[] ResizeEdges = ["left", "right", "top", "topleft", "topright", "bottom", "bottomleft", "bottomright"];
+
+    public void BeginResize(string edge)
+    {
+        var index = Array.IndexOf(ResizeEdges, edge);
+        if (index >= 0)
+            ArmDrag(10 + index);
+    }
+
+    /// <summary>
+    /// The page's mousedown becomes a native drag-move or edge resize: once the bridge call has
+    /// returned, the held button is handed to the window frame.
+    /// </summary>
+    private void ArmDrag(int hitTest) =>
+        Dispatcher.InvokeAsync(() => Native.DragFrame(new WindowInteropHelper(this).Handle, hitTest));
+
+    public void RestoreAfterGame()
+    {
+        if (!_minimizedForGame)
+            return;
+        _minimizedForGame = false;
+        ActivateFromOtherInstance();
+    }
+
+    /// <summary>Restored, shown and put in front (another start for this data folder, a tray click, a game's exit).</summary>
+    public void ActivateFromOtherInstance()
+    {
+        if (WindowState == WindowState.Minimized)
+            WindowState = WindowState.Normal;
+        Show();
+        Activate();
+        // Activate alone may only flash the taskbar button; a topmost toggle brings the window to the front.
+        Topmost = true;
+        Topmost = false;
+    }
+
+    /// <summary>
+    /// Before a restart into an update: the WebView2 is disposed and its browser process has let go
+    /// of the files (at most 5 s).
+    /// </summary>
+    public async Task ReleaseBrowserAsync()
+    {
+        var exited = new TaskCompletionSource();
+        if (WebView.CoreWebView2 is { } web)
+            web.Environment.BrowserProcessExited += (_, _) => exited.TrySetResult();
+        else
+            exited.TrySetResult();
+        _webViewDisposed = true;
+        WebView.Dispose();
+        await Task.WhenAny(exited.Task, Task.Delay(TimeSpan.FromSeconds(5)));
     }
 
     /// <summary>
@@ -504,7 +674,7 @@ public partial class MainWindow : Window, IWindowHost
             await Check("support: unknown ticket -> ticket_not_found", async () =>
             {
                 // -1 is an id no ticket has, and the bridge must report ticket_not_found.
-                var err = await BridgeJsAsync("support.ticket", "{ticketId:-1}", ok: false);
+                var err = await BridgeJsAsync("support.seen", "{no:-1}", ok: false);
                 if (err != "ticket_not_found") throw new InvalidOperationException("expected ticket_not_found, got " + err);
             });
             await Check("support: back to news tab", async () =>
@@ -542,22 +712,22 @@ public partial class MainWindow : Window, IWindowHost
                     .Contains("false")) throw new InvalidOperationException("create block is not hidden with the old API");
                 // The bridge is called directly because the create button is hidden. The mock must
                 // still refuse with account_limit_reached.
-                var err = await BridgeJsAsync("subaccount.create", "{label:'SelfTestClaw'}", ok: false);
+                var err = await BridgeJsAsync("game.accounts.create", "{label:'SelfTestClaw'}", ok: false);
                 if (err != "account_limit_reached") throw new InvalidOperationException("expected account_limit_reached, got " + err);
             });
             await Check("rename subaccount", async () =>
             {
-                var body = await BridgeJsAsync("subaccount.rename",
-                    "{subaccountId:0,label:'RenamedHero'}");
+                var body = await BridgeJsAsync("game.accounts.rename",
+                    "{id:0,label:'RenamedHero'}");
                 if (body["label"]?.GetValue<string>() != "RenamedHero") throw new InvalidOperationException("rename did not apply: " + body.ToJsonString());
             });
             await Check("shot 07-accounts-ru", () => Shot(dir, "07-accounts-ru"));
 
-            await Check("select #2", SelfTestSelectSecondAsync);
-            await Check("play #2 (dry-run)", SelfTestPlaySecondAsync);
+            await Check("select #2", SelfTestSteps(core, WaitJs, Shot, dir)[7]);
+            await Check("play #2 (dry-run)", SelfTestSteps(core, WaitJs, Shot, dir)[8]);
             await Check("log: dry-run started with login of #2", SelfTestSecondLoginLoggedAsync);
             await Check("shot 08-play-second-ru", () => Shot(dir, "08-play-second-ru"));
-            await Check("not_found via bridge", SelfTestNotFoundViaBridgeAsync);
+            await Check("not_found via bridge", LanguageAndThemeChecks(core, theme)[0]);
 
             // Game language: by default it follows the interface, then an explicit choice.
             await Check("game language: by default it follows the interface (ru) and was not chosen", async () =>
@@ -631,13 +801,13 @@ public partial class MainWindow : Window, IWindowHost
             {
                 // With dryRun the call succeeds. The second call, without it, must fail with
                 // options_not_found because the fake client has no r2option.exe.
-                var body = await BridgeJsAsync("client.openSettings", "{dryRun:true}");
+                var body = await BridgeJsAsync("game.options", "{dryRun:true}");
                 if (body["dryRun"]?.GetValue<bool>() != true) throw new InvalidOperationException("dryRun did not go through: " + body.ToJsonString());
-                var code = await BridgeJsAsync("client.openSettings", "{}", ok: false);
+                var code = await BridgeJsAsync("game.options", "{}", ok: false);
                 if (code != "options_not_found") throw new InvalidOperationException("expected options_not_found, got " + code);
             });
-            await Check("settings: game language block, pick Korean and save", SelfTestPickKoreanGameLanguageAsync);
-            await Check("reload -> silent resume, #2 still selected", SelfTestReloadResumeAsync);
+            await Check("settings: game language block, pick Korean and save", AssertSettingsGameLanguage);
+            await Check("reload -> silent resume, #2 still selected", AssertReloadKeepsAccount);
 
             await Check("play with Korean game language but no r2client_ko.exe -> 'update the client' error", async () =>
             {
@@ -766,6 +936,17 @@ public partial class MainWindow : Window, IWindowHost
                 await WaitJs("document.documentElement.lang === 'zh-CN'");
             });
 
+            // Balance and top-up in zh, signed in on the main screen.
+            await Check("balance on the main screen", RunSmokeTestAsync);
+            await Check("shot balance-zh", () => ShootBalance(dir));
+            await Check("balance via bridge", RunBalanceBridgeTestAsync);
+            await Check("balance in ru and ko", RunBalanceLangTestAsync);
+            await Check("top-up form in zh and ru, site button", RunTopupUiTestAsync);
+            await Check("top-up form: crypto refused, sbp 1000 accepted", Smoke.autofillHalfAsync);
+            await Check("top-up: waiting, then done", () => ShootTopup(core, dir));
+            await Check("top-up via bridge: invalid_amount, bad_url", LocalizedSteps.TopupButtonLocalizedAsync);
+            await Check("site.open refuses '../evil'", RunSiteGuardTestAsync);
+
             // Native splash smoke test: the update window constructs, opens and closes
             // cleanly in each UI language.
             await Check("native windows (UpdateSplash) in ru, zh and ko",
@@ -792,13 +973,13 @@ public partial class MainWindow : Window, IWindowHost
                 await Task.Delay(500);
             });
             await Check("shot 11-accounts-zh-1100", () => Shot(dir, "11-accounts-zh-1100"));
-            await Check("logout", SelfTestLogoutAsync);
+            await Check("logout", Ui.LogoutAsync);
             await Check("shot 12-login-1100-zh", () => Shot(dir, "12-login-1100-zh"));
             await Check("sign in with limit/bansub mailbox", SelfTestLimitSignInAsync);
-            await Check("limit reached: create disabled, API says subaccount_limit", SelfTestLimitReachedAsync);
-            await Check("banned #2: play is unavailable", SelfTestBannedPlayAsync);
+            await Check("limit reached: create disabled, API says subaccount_limit", Ui.SubaccountLimitAsync);
+            await Check("banned #2: play is unavailable", Ui.SwitchAccountAsync);
             await Check("shot 13-limit-banned-zh-1100", () => Shot(dir, "13-limit-banned-zh-1100"));
-            await Check("logout (limit mailbox)", SelfTestLimitLogoutAsync);
+            await Check("logout (limit mailbox)", Ui.LogoutFromAccountMenuAsync);
             await Check("login screen in Korean", async () =>
             {
                 await core.ExecuteScriptAsync("document.querySelector('.lang-switch [data-lang=\"ko\"]').click()");

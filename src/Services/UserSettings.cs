@@ -32,4 +32,6 @@ public sealed class UserSettings
     public string? InstallOfferDismissedFor { get; set; }
     // Last screen the WebView showed.
     public string? Route { get; set; }
+    // Game language -> the launch last chosen for it; the self-test clears it.
+    public Dictionary<string, string>? LaunchesByLanguage { get; set; }
 }
