@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
 using JalsaRen.Launcher.Bridge;
+using JalsaRen.Launcher.Services;
 using Microsoft.Web.WebView2.Core;
 using DragEventArgs = System.Windows.DragEventArgs;
 using ClipboardDataFormats = System.Windows.DataFormats;
