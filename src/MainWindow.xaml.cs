@@ -48,7 +48,7 @@ public partial class MainWindow : Window, IWindowHost
     public MainWindow(LauncherCore core, string? selfTestDir, bool clearUiCache) : this()
     {
         _core = core;
-        _selfTestDir = selfTestDir!;
+        _selfTestDir = selfTestDir!; // null without --selftest: OnLoaded asks
         _clearUiCache = clearUiCache;
         Title = NativeText.Title(core.Config.Language);
     }
@@ -75,6 +75,8 @@ public partial class MainWindow : Window, IWindowHost
     /// </summary>
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
+        if (_selfTestDir is not null)
+            PrepareSelfTest();
         var (r, g, b) = LauncherTheme.WindowBackground(_core.Config.Theme);
         Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(r, g, b));
         WebView.DefaultBackgroundColor = System.Drawing.Color.FromArgb(r, g, b);
@@ -90,10 +92,7 @@ public partial class MainWindow : Window, IWindowHost
         _core.Attach(_bridge, this);
         web.WebMessageReceived += OnAccelerator;
         if (_selfTestDir is not null)
-        {
-            PrepareSelfTest();
             web.NavigationCompleted += StartSelfTest;
-        }
         web.Navigate(StartUrl);
     }
 
