@@ -331,6 +331,8 @@ public sealed class EmailStartResult
     /// s before a resend.
     /// </summary>
     public int CodeLength { get; set; } = 6;
+    [JsonPropertyName("ttlSec")]
     public int ExpiresInSec { get; set; } = 600;
+    [JsonPropertyName("resendSec")]
     public int ResendAfterSec { get; set; } = 60;
 }
