@@ -1,5 +1,8 @@
 using System.Runtime.CompilerServices;
 
+// The tests share one data folder (settings.json, session.bin) and the exe's launcher.json.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace JalsaRen.Launcher.Tests;
 
 /// <summary>Points AppPaths.DataDir at a temp folder before any test runs, and makes temp folders.</summary>
