@@ -130,7 +130,7 @@ public partial class App : Application
                     SelfUpdateRunner.PreloadAssemblies();
                     // A null result means nothing was rolled back, and the current version keeps
                     // starting.
-                    if (updater.Rollback("did_not_start", restart: true) is null)
+                    if (updater.Rollback("did_not_start", markBad: true) is null)
                         return false;
                     // Release before starting the next process. Otherwise it would find the mutex
                     // taken, signal this one and exit.
@@ -141,7 +141,7 @@ public partial class App : Application
 
                 case StartupDecision.Interrupted:
                     Log.Warn("Self-update: previous replacement was interrupted — restoring files");
-                    updater.Rollback("interrupted", restart: false);
+                    updater.Rollback("interrupted", markBad: false);
                     break;
 
                 case StartupDecision.PendingConfirm:

@@ -214,6 +214,30 @@ public sealed class ClientUpdateController : IDisposable
             lock (_sync) _running?.Cancel();
             return null;
         });
+
+        // Version watch: once a check knows the client's manifest, its signature is polled
+        // (often enough for client.poll's 20 s window); a newer client is sent once as client.ask.
+        _ = Task.Run(async () =>
+        {
+            while (!lifetime.IsCancellationRequested)
+            {
+                try { await Task.Delay(TimeSpan.FromSeconds(10), lifetime); } catch (OperationCanceledException) { return; }
+                try
+                {
+                    if (!Enabled) continue;
+                    var newer = await _watch.PollAsync(CreateSource(), UpdateTrust.ClientManifestPublicKey, lifetime);
+                    lock (_sync)
+                    {
+                        if (newer is null || newer == _reportedNewer) continue;
+                        _reportedNewer = newer;
+                    }
+                    Log.Info($"Client version watch: {newer} is published");
+                    bridge.Emit("client.ask", new { version = newer });
+                }
+                catch (Exception ex) when (!lifetime.IsCancellationRequested) { Log.Warn("Client version watch: " + ex.Message); }
+                catch (OperationCanceledException) { return; }
+            }
+        }, lifetime);
     }
 
     async Task<UpdatePlan> RunAsync(
@@ -237,7 +261,7 @@ public sealed class ClientUpdateController : IDisposable
             // First run: an empty designated folder is the expected state —
             // populating it is exactly what this is for.
             Directory.CreateDirectory(dir);
-            var updater = new ClientUpdater(CreateSource(), "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEBDuMDVK07Oh2hMt6BrXLgT4bNL0A3NHdG7Gn764DD2FGFIpsbjsoGlxc799TJwcJmLPipiFi6ifG13R2jL31/Q==") { Warn = Log.Warn, Info = Log.Info };
+            var updater = new ClientUpdater(CreateSource(), UpdateTrust.ClientManifestPublicKey) { Warn = Log.Warn, Info = Log.Info };
             var progress = new Progress<UpdateProgress>(p => EmitThrottled(bridge, p));
             // Progress<T> is built before Task.Run, so its callbacks post to the context current
             // here and not to the worker thread.

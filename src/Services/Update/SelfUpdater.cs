@@ -201,6 +201,60 @@ public sealed class SelfUpdater
     /// touched.</summary>
     public void DiscardStaged(string version) => TryDeleteDir(StageDir(version));
 
+    // ---------- apply (sync: the running files are swapped) ----------------------
+
+    /// <summary>
+    /// Swaps the staged files into AppDir. The Pending journal is written before any file is
+    /// touched; every file is first copied next to its target as .r2o.new, then an existing
+    /// target is set aside as .old (Replaced) or the path is recorded as new (Added), and the
+    /// copy is moved in. On failure the files are restored, the journal is cleared and an
+    /// <see cref="UpdateException"/> is thrown.
+    /// </summary>
+    public AppliedUpdate Apply(StagedUpdate staged)
+    {
+        // An install-only file the installation already has is left alone, as in ClientUpdater.
+        var changes = staged.Manifest.Files
+            .Select(f => (f, target: ClientUpdater.LocalPath(AppDir, f.Path)))
+            .Select(x => new Change(x.f.Path, ClientUpdater.LocalPath(staged.FilesDir, x.f.Path), x.target, File.Exists(x.target), x.f))
+            .Where(c => !(c.Existed && c.File.InstallOnly))
+            .ToList();
+        var st = LoadState();
+        var p = st.Pending = new PendingUpdate
+        {
+            FromVersion = CurrentVersion, ToVersion = staged.Version, AppDir = AppDir,
+            Replaced = changes.Where(c => c.Existed).Select(c => c.Rel).ToList(),
+            Added = changes.Where(c => !c.Existed).Select(c => c.Rel).ToList(),
+            AppliedAt = DateTimeOffset.UtcNow,
+        };
+        SaveState(st);
+        try
+        {
+            // All copies first: a full disk fails here, before any installed file has moved.
+            foreach (var c in changes)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(c.Target)!);
+                File.Copy(c.Source, c.Target + NewSuffix, overwrite: true);
+            }
+            foreach (var c in changes)
+            {
+                // A running exe cannot be overwritten, but it can be renamed.
+                if (c.Existed) File.Move(c.Target, c.Target + OldSuffix, overwrite: true);
+                File.Move(c.Target + NewSuffix, c.Target);
+            }
+        }
+        catch (Exception e)
+        {
+            var complete = RestoreFiles(p, st);
+            st.Pending = null;
+            SaveState(st);
+            Log?.Invoke($"Self-update: applying {staged.Version} failed ({e.Message}) — files restored"
+                        + (complete ? "" : ", NOT all of them"));
+            throw new UpdateException("apply_failed", "Cannot install " + staged.Version + ": " + e.Message, e);
+        }
+        Log?.Invoke($"Self-update: {CurrentVersion} → {staged.Version} applied ({p.Replaced.Count} replaced, {p.Added.Count} new)");
+        return new AppliedUpdate(CurrentVersion, staged.Version, ExePath);
+    }
+
     // ---------- startup decision (sync: runs before the window) ------------------
 
     public StartupDecision OnStartup()
