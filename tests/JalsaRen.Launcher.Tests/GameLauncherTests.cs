@@ -1,0 +1,74 @@
+using JalsaRen.Launcher.Services;
+
+namespace JalsaRen.Launcher.Tests;
+
+public class GameLauncherTests
+{
+    private static string ReadLog()
+    {
+        using var s = new FileStream(Log.CurrentFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+        return new StreamReader(s).ReadToEnd();
+    }
+
+    [Fact]
+    public void DryRunLogsTheClientOfEachGameLanguage()
+    {
+        var dir = TestEnv.TempDir("client");
+        foreach (var exe in new[] { "r2client.exe", "r2client_zh.exe", "r2client_ko.exe" })
+            File.WriteAllText(Path.Combine(dir, exe), "fake");
+        var game = new GameLauncher();
+
+        foreach (var (lang, exe) in new[] { ("ru", "r2client.exe"), ("zh", "r2client_zh.exe"), ("ko", "r2client_ko.exe") })
+        {
+            var r = game.Start(1, dir, lang, "hero01", "TICKET", null, dryRun: true, maxClients: 3);
+            Assert.Equal((true, null, $"\"{Path.Combine(dir, exe)}\" hero01 TICKET {lang}", dir),
+                (r.DryRun, r.ProcessId, r.CommandLine, r.WorkingDirectory));
+            Assert.Contains("[dry-run] Start: " + r.CommandLine, ReadLog());
+        }
+        Assert.Empty(game.RunningAccountIds());
+        var missing = Assert.Throws<LauncherException>(() => game.Start(1, TestEnv.TempDir("empty"), "ru", "a", "b", null, true, 3));
+        Assert.Equal("client_not_found", missing.Code);
+    }
+
+    [Fact]
+    public async Task RealStartIsTrackedUntilTheClientExits()
+    {
+        var dir = TestEnv.TempDir("client");
+        var stub = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(stub, "stubs", "r2client.exe"))) stub = Path.GetDirectoryName(stub)!;
+        File.Copy(Path.Combine(stub, "stubs", "r2client.exe"), Path.Combine(dir, "r2client.exe"));
+        Environment.SetEnvironmentVariable("R2O_STUB_SECONDS", "1");
+        Environment.SetEnvironmentVariable("R2O_STUB_EXIT", "7");
+        var game = new GameLauncher();
+        var exited = new TaskCompletionSource<(ClientExitInfo, long, int)>();
+        ClientExitInfo? info = null;
+        game.ClientExitRecorded += i => info = i;
+        game.ClientExited += (id, code) => exited.TrySetResult((info!, id, code));
+
+        var r = game.Start(42, dir, "ru", "hero01", "TICKET", "route-1", dryRun: false, maxClients: 2);
+
+        Assert.Equal([42L], game.RunningAccountIds());
+        Assert.Equal("client_running", Assert.Throws<LauncherException>(() => game.Start(42, dir, "ru", "a", "b", null, false, 2)).Code);
+        Assert.Equal("max_clients", Assert.Throws<LauncherException>(() => game.Start(43, dir, "ru", "a", "b", null, false, 1)).Code);
+        var restarted = new GameLauncher();
+        restarted.RestoreTrackedClients();
+        Assert.Equal([42L], restarted.RunningAccountIds());
+
+        var (exit, gameAccountId, exitCode) = await exited.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal((42L, 7), (gameAccountId, exitCode));
+        Assert.Equal((42L, r.ProcessId, 7, Path.Combine(dir, "r2client.exe")), (exit.GameAccountId, (int?)exit.Pid, exit.ExitCode, exit.Exe));
+        Assert.True(exit.Lifetime >= TimeSpan.FromSeconds(0.5), exit.Lifetime.ToString());
+        Assert.Empty(game.RunningAccountIds());
+        Assert.Equal("r2client stand-in: hero01 TICKET ru route=route-1", File.ReadAllText(Path.Combine(dir, "r2client.log")).Trim());
+    }
+
+    [Fact]
+    public void OptionsNeedR2OptionUnlessDryRun()
+    {
+        var dir = TestEnv.TempDir("client");
+        var game = new GameLauncher();
+
+        Assert.Equal("options_not_found", Assert.Throws<LauncherException>(() => game.OpenOptions(dir, false)).Code);
+        Assert.Equal(new OptionsResult(true, null, false), game.OpenOptions(dir, true));
+    }
+}
