@@ -99,6 +99,8 @@ public sealed class BridgeHost
         {
             using var doc = JsonDocument.Parse(e.WebMessageAsJson);
             var root = doc.RootElement;
+            // A string message ({type:'accel'}) is the window's own, not a command.
+            if (root.ValueKind != JsonValueKind.Object) return;
             // The document is disposed when the try block ends, so anything used after that,
             // including in the catch, must be cloned first.
             if (root.TryGetProperty("id", out var idEl)) id = idEl.Clone();
