@@ -44,7 +44,7 @@ public sealed class GameLauncher
         lock (_gate)
         {
             if (_running.ContainsKey(gameAccountId))
-                throw new LauncherException("client_running", $"The client of character {gameAccountId} is already running");
+                throw new LauncherException("client_already_running", $"The client of character {gameAccountId} is already running");
             if (_running.Count >= maxClients)
                 throw new LauncherException("max_clients", $"{_running.Count} clients are running (at most {maxClients})");
         }

@@ -46,7 +46,7 @@ public class GameLauncherTests
         var r = game.Start(42, dir, "ru", "hero01", "TICKET", "route-1", dryRun: false, maxClients: 2);
 
         Assert.Equal([42L], game.RunningAccountIds());
-        Assert.Equal("client_running", Assert.Throws<LauncherException>(() => game.Start(42, dir, "ru", "a", "b", null, false, 2)).Code);
+        Assert.Equal("client_already_running", Assert.Throws<LauncherException>(() => game.Start(42, dir, "ru", "a", "b", null, false, 2)).Code);
         Assert.Equal("max_clients", Assert.Throws<LauncherException>(() => game.Start(43, dir, "ru", "a", "b", null, false, 1)).Code);
         var restarted = new GameLauncher();
         restarted.RestoreTrackedClients();
