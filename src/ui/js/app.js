@@ -471,7 +471,7 @@
   document.querySelectorAll('.nav-btn').forEach((b) => { b.onclick = () => tab(b.dataset.tab); });
   $('back-to-news').onclick = () => tab('news');
   // A click on the tray notice of a news item opens the news, unless an overlay is open.
-  Bridge.on('app.notifyClicked', () => { if (!document.querySelector('.overlay:not(.hidden)')) tab('news'); });
+  Bridge.on('app.notifyClicked', () => { if (!document.querySelector('.overlay:not(.hidden):not([hidden])')) tab('news'); });
 
   // ------------------------------------------------------------------ settings
 
