@@ -47,12 +47,6 @@ internal sealed class BridgeHarness : IWindowHost, IDisposable
     public async Task<string> Fails(string cmd, string args = "{}")
         => BridgeHost.ToError(await Assert.ThrowsAnyAsync<Exception>(() => Call(cmd, args))).Code;
 
-    public static string ReadLog()
-    {
-        using var s = new FileStream(Log.CurrentFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-        return new StreamReader(s).ReadToEnd();
-    }
-
     public void Dispose() => Core.Dispose();
 
     public string? PickFolder(string? title, string? initialDir) => null;

@@ -23,7 +23,7 @@ public class BridgeTests
 
         var exe = Path.Combine(h.ClientDir, "r2client_zh.exe");
         Assert.Equal((id, true, exe), (answer.GetProperty("gameAccountId").GetInt64(), answer.GetProperty("dryRun").GetBoolean(), answer.GetProperty("exe").GetString()));
-        var log = BridgeHarness.ReadLog();
+        var log = TestEnv.ReadLog();
         Assert.Contains("game language zh", log);
         Assert.Contains($"[dry-run] Start: \"{exe}\" ", log);
     }
@@ -33,13 +33,13 @@ public class BridgeTests
     {
         using var h = new BridgeHarness(attach: false);
         await h.SignInAsync();
-        var tickets = BridgeHarness.ReadLog().Split("[mock-api] ticket").Length;
+        var tickets = TestEnv.ReadLog().Split("[mock-api] ticket").Length;
         MockApiHandler.WorldState = "offline";
         try
         {
             var offline = await Assert.ThrowsAsync<LauncherException>(() => h.Core.PlayAsync(null, CancellationToken.None));
             Assert.Equal("server_offline", offline.Code);
-            Assert.Equal(tickets, BridgeHarness.ReadLog().Split("[mock-api] ticket").Length);
+            Assert.Equal(tickets, TestEnv.ReadLog().Split("[mock-api] ticket").Length);
         }
         finally { MockApiHandler.WorldState = "online"; }
 
@@ -70,7 +70,7 @@ public class BridgeTests
         Assert.Equal("invalid_amount", await h.Fails("account.topup.create", """{"coins": 50, "method": "sbp"}"""));
         Assert.Equal("bad_url", await h.Fails("topup.openCheckout", """{"url": "http://pay.example/checkout"}"""));
         Assert.False((await h.Call("topup.openCheckout", """{"url": "https://pay.example/checkout"}""")).GetProperty("opened").GetBoolean());
-        Assert.Contains("[dry-run] Checkout NOT opened: https://pay.example/checkout", BridgeHarness.ReadLog());
+        Assert.Contains("[dry-run] Checkout NOT opened: https://pay.example/checkout", TestEnv.ReadLog());
         Assert.Equal("bad_url", await h.Fails("site.open", """{"page": "../evil"}"""));
     }
 
@@ -97,17 +97,14 @@ public class BridgeTests
         using var game = new TcpListener(IPAddress.Loopback, 0);
         game.Start();
         var gamePort = ((IPEndPoint)game.LocalEndpoint).Port;
-        using var closed = new TcpListener(IPAddress.Loopback, 0);
-        closed.Start();
-        var closedPort = ((IPEndPoint)closed.LocalEndpoint).Port;
-        closed.Stop();
+        var closedPort = TestEnv.FreePort();
         var routes = $$"""
             { "routes": [
                 { "id": "direct", "direct": true, "host": "127.0.0.1", "channelPort": {{gamePort}}, "fieldPort": {{gamePort}} },
                 { "id": "far", "host": "127.0.0.1", "channelPort": {{closedPort}}, "fieldPort": {{closedPort}}, "extraMs": 20 } ],
               "serverIps": ["127.0.0.2"] }
             """;
-        var apiPort = FreePort();
+        var apiPort = TestEnv.FreePort();
         using var api = new HttpListener();
         api.Prefixes.Add($"http://127.0.0.1:{apiPort}/");
         api.Start();
@@ -135,13 +132,6 @@ public class BridgeTests
         Assert.Equal("far", h.Core.Config.User.Route);
     }
 
-    private static int FreePort()
-    {
-        using var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        return ((IPEndPoint)l.LocalEndpoint).Port;
-    }
-
     [Fact]
     public async Task ABugReportReachesTheServerAndGetsItsNumber()
     {
@@ -160,7 +150,7 @@ public class BridgeTests
         Assert.Equal("bad_request", await h.Fails("installer.run", """{"id": "directx"}"""));
         var run = await h.Call("installer.run", """{"id": "directx", "consent": true}""");
         Assert.True(run.GetProperty("dryRun").GetBoolean());
-        Assert.Contains("[dry-run] Installer directx NOT downloaded/run", BridgeHarness.ReadLog());
+        Assert.Contains("[dry-run] Installer directx NOT downloaded/run", TestEnv.ReadLog());
     }
 
     [Fact]

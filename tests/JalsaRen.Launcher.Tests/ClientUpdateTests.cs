@@ -124,10 +124,7 @@ public class ClientUpdateTests
 
         public FolderServer(string root)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Url = new Uri($"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/");
-            probe.Stop();
+            Url = new Uri($"http://127.0.0.1:{TestEnv.FreePort()}/");
             _listener.Prefixes.Add(Url.ToString());
             _listener.Start();
             _ = Task.Run(async () =>

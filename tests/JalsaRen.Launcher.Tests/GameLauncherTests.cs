@@ -4,12 +4,6 @@ namespace JalsaRen.Launcher.Tests;
 
 public class GameLauncherTests
 {
-    private static string ReadLog()
-    {
-        using var s = new FileStream(Log.CurrentFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-        return new StreamReader(s).ReadToEnd();
-    }
-
     [Fact]
     public void DryRunLogsTheClientOfEachGameLanguage()
     {
@@ -23,7 +17,7 @@ public class GameLauncherTests
             var r = game.Start(1, dir, lang, "hero01", "TICKET", null, dryRun: true, maxClients: 3);
             Assert.Equal((true, null, $"\"{Path.Combine(dir, exe)}\" hero01 TICKET {lang}", dir),
                 (r.DryRun, r.ProcessId, r.CommandLine, r.WorkingDirectory));
-            Assert.Contains("[dry-run] Start: " + r.CommandLine, ReadLog());
+            Assert.Contains("[dry-run] Start: " + r.CommandLine, TestEnv.ReadLog());
         }
         Assert.Empty(game.RunningAccountIds());
     }

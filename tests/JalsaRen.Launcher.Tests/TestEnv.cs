@@ -18,4 +18,19 @@ internal static class TestEnv
         Directory.CreateDirectory(dir);
         return dir;
     }
+
+    /// <summary>A loopback port nothing listens on right now.</summary>
+    internal static int FreePort()
+    {
+        using var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        return ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+    }
+
+    /// <summary>The current log file, read while the logger holds it open.</summary>
+    internal static string ReadLog()
+    {
+        using var s = new FileStream(JalsaRen.Launcher.Services.Log.CurrentFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+        return new StreamReader(s).ReadToEnd();
+    }
 }
