@@ -8,8 +8,9 @@ namespace JalsaRen.Launcher.Tests;
 
 /// <summary>
 /// A LauncherCore over the mock API in dry run, with a temp client folder. Attached, its commands
-/// are called by name as the page sends them (PLAN.md "Testing the bridge"); a command that emits
-/// can't run attached, so those go through the core's own members without Attach.
+/// are called by name as the page sends them, through the handler table of a BridgeHost made
+/// without a WebView; a command that emits (through WPF's dispatcher) can't run attached, so
+/// those go through the core's own members without Attach.
 /// </summary>
 internal sealed class BridgeHarness : IWindowHost, IDisposable
 {

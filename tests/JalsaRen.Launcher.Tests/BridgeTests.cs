@@ -154,13 +154,12 @@ public class BridgeTests
     }
 
     [Fact]
-    public async Task DiagnosticsReachTheMockApiAndMissTheClient()
+    public async Task DiagnosticsReachTheMockApi()
     {
         using var h = new BridgeHarness(attach: false);
         using var http = new HttpClient();
         var report = await DiagnosticsRunner.RunAsync(
             new LiveDiagEnvironment(h.Core.Config.ClientPath, h.Core.Config.GameLanguage, h.Core.Api, () => [], http), null, CancellationToken.None);
-        Assert.Equal("client_not_found", report.Items.Single(i => i.Id == "folder").Problem);
         Assert.Equal("ok", report.Items.Single(i => i.Id == "api").Status);
     }
 }

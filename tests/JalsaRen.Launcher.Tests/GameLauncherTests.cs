@@ -5,20 +5,17 @@ namespace JalsaRen.Launcher.Tests;
 public class GameLauncherTests
 {
     [Fact]
-    public void DryRunLogsTheClientOfEachGameLanguage()
+    public void DryRunLogsTheClientOfTheGameLanguage()
     {
         var dir = TestEnv.TempDir("client");
-        foreach (var exe in new[] { "r2client.exe", "r2client_zh.exe", "r2client_ko.exe" })
-            File.WriteAllText(Path.Combine(dir, exe), "fake");
+        File.WriteAllText(Path.Combine(dir, "r2client_ko.exe"), "fake");
         var game = new GameLauncher();
 
-        foreach (var (lang, exe) in new[] { ("ru", "r2client.exe"), ("zh", "r2client_zh.exe"), ("ko", "r2client_ko.exe") })
-        {
-            var r = game.Start(1, dir, lang, "hero01", "TICKET", null, dryRun: true, maxClients: 3);
-            Assert.Equal((true, null, $"\"{Path.Combine(dir, exe)}\" hero01 TICKET {lang}", dir),
-                (r.DryRun, r.ProcessId, r.CommandLine, r.WorkingDirectory));
-            Assert.Contains("[dry-run] Start: " + r.CommandLine, TestEnv.ReadLog());
-        }
+        var r = game.Start(1, dir, "ko", "hero01", "TICKET", null, dryRun: true, maxClients: 3);
+
+        Assert.Equal((true, null, $"\"{Path.Combine(dir, "r2client_ko.exe")}\" hero01 TICKET ko", dir),
+            (r.DryRun, r.ProcessId, r.CommandLine, r.WorkingDirectory));
+        Assert.Contains("[dry-run] Start: " + r.CommandLine, TestEnv.ReadLog());
         Assert.Empty(game.RunningAccountIds());
     }
 

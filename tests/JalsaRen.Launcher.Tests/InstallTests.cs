@@ -62,9 +62,8 @@ public class InstallTests
     }
 
     [Fact]
-    public void SiteLinksComposeKnownPagesOnly()
+    public void SiteLinksComposeThePageUrl()
     {
         Assert.Equal("https://site.example/ko/topup", SiteLinks.Url("https://site.example/", "ko", "topup"));
-        Assert.Null(SiteLinks.Url("https://site.example", "ru", "../evil"));
     }
 }

@@ -624,15 +624,16 @@ public sealed partial class MockApiHandler : HttpMessageHandler
             case ("GET", "/api/v1/launcher/status"):
                 return Ok(HttpStatusCode.OK, Status());
             case ("GET", "/api/v1/launcher/routes"):
+                // R2O_MOCK_ROUTE_HOST, when set, replaces the relay's outside host and the server address.
                 return Ok(HttpStatusCode.OK, new
                 {
                     routes = new object[]
                     {
                         new { id = "direct", direct = true, name = new { ru = "Прямое подключение", zh = "直接连接", ko = "직접 연결" }, region = "", host = "127.0.0.1", channelPort = 11004, fieldPort = 11005, probePort = 0, extraMs = 0 },
                         new { id = "msk", direct = false, name = new { ru = "Москва", zh = "莫斯科", ko = "모스크바" }, region = "ru", host = "127.0.0.1", channelPort = 21004, fieldPort = 21005, probePort = 9, extraMs = 45 },
-                        new { id = "hk", direct = false, name = new { ru = "Гонконг", zh = "香港", ko = "홍콩" }, region = "cn", host = "198.51.100.7", channelPort = 11004, fieldPort = 11005, probePort = 11003, extraMs = 160 }
+                        new { id = "hk", direct = false, name = new { ru = "Гонконг", zh = "香港", ko = "홍콩" }, region = "cn", host = Environment.GetEnvironmentVariable("R2O_MOCK_ROUTE_HOST") ?? "198.51.100.7", channelPort = 11004, fieldPort = 11005, probePort = 11003, extraMs = 160 }
                     },
-                    serverIps = new[] { "192.0.2.10" },
+                    serverIps = new[] { Environment.GetEnvironmentVariable("R2O_MOCK_ROUTE_HOST") ?? "192.0.2.10" },
                     channelPort = 11004,
                     fieldPort = 11005,
                     autoMarginMs = 15,

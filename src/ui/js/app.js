@@ -1,7 +1,7 @@
 /**
  * The page: titlebar, start, sign-in, main screen (characters, play, server status, news, balance,
  * top-up, support) and settings. Commands and events as LauncherCore and the controllers in src/Bridge
- * register them. Troubleshoot, BugReport and Install come from part 2.
+ * register them. Troubleshoot, BugReport and Install are in their own files.
  */
 (function () {
   const $ = (id) => document.getElementById(id);
@@ -146,7 +146,7 @@
     try {
       const r = await Bridge.call('auth.start', { email });
       S.email = email;
-      resendAt = Date.now() + 1000 * (r.resendAfterSec ?? r.resendSec ?? 60);
+      resendAt = Date.now() + 1000 * (r.resendSec ?? 60);
       say('login-sent', () => t('login.sent', { email }));
       $('auth-code').value = '';
       codeStep(true);
