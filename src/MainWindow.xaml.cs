@@ -378,14 +378,15 @@ public partial class MainWindow : Window, IWindowHost
 
     private void PrepareSelfTest()
     {
-        // Only these four fields are copied, and the finally in RunSelfTestAsync writes back
-        // exactly these four.
+        // Only these five fields are copied, and the finally in RunSelfTestAsync writes back
+        // exactly these five.
         _selfTestOriginal = new Launcher.Services.UserSettings
         {
             Language = _core.Config.User.Language,
             GameLanguage = _core.Config.User.GameLanguage,
             ClientPath = _core.Config.User.ClientPath,
             SelectedGameAccounts = _core.Config.User.SelectedGameAccounts,
+            LaunchesByLanguage = _core.Config.User.LaunchesByLanguage,
         };
         // Shortcuts made by the install checks go under the self-test folder, not the real ones.
         _core.Install.SelfTestShortcutDir = Path.Combine(_selfTestDir, "install_shortcuts");
@@ -412,11 +413,11 @@ public partial class MainWindow : Window, IWindowHost
     }
 
     /// <summary>
-    /// Last throws if no "[dry-run] Start:" line exists yet. Play #1 takes this as its "before"
-    /// value, so a failure here fails that step.
+    /// The last "[dry-run] Start:" line, or "" while there is none yet (play #1 takes that as its
+    /// "before" value).
     /// </summary>
     private static string LastDryRunStart()
-        => ReadShared(Log.CurrentFile).Split('\n').Last(l => l.Contains("[dry-run] Start:", StringComparison.Ordinal));
+        => ReadShared(Log.CurrentFile).Split('\n').LastOrDefault(l => l.Contains("[dry-run] Start:", StringComparison.Ordinal)) ?? "";
 
     /// <summary>Any line at or after <paramref name="fromLine"/> (log lines since a UI action).</summary>
     private static bool LogContainsSince(string text, int fromLine)
@@ -453,6 +454,7 @@ public partial class MainWindow : Window, IWindowHost
         var originalGameLanguage = _selfTestOriginal?.GameLanguage;
         var originalClientPath = _selfTestOriginal?.ClientPath;
         var originalSelection = _selfTestOriginal?.SelectedGameAccounts;
+        var originalLaunches = _selfTestOriginal?.LaunchesByLanguage;
         var ok = true;
 
         // Each step gets a report entry with its elapsed milliseconds, and a failure also adds its
@@ -919,7 +921,7 @@ public partial class MainWindow : Window, IWindowHost
             await Check("shot 11f-settings-ko", () => Shot(dir, "11f-settings-ko"));
             await Check("chosen game language stays Korean when the interface changes; resetting makes it follow again", async () =>
             {
-                if ((await core.ExecuteScriptAsync("document.getElementById('set-game-lang').value")) != "ko")
+                if ((await core.ExecuteScriptAsync("document.getElementById('set-game-lang').value")) != "\"ko\"")
                     throw new InvalidOperationException("chosen game language was lost on interface change");
                 await core.ExecuteScriptAsync("document.getElementById('set-gl-reset').click()");
                 await WaitJs("document.getElementById('set-game-lang').value === ''"
@@ -967,8 +969,8 @@ public partial class MainWindow : Window, IWindowHost
                 base.WindowState = WindowState.Normal;
                 base.Width = 1100; base.Height = 680;
                 base.WindowStartupLocation = WindowStartupLocation.CenterScreen;
-                base.Left = (WpfApplication.Current.MainWindow.ActualWidth - base.Width) / 2;
-                base.Top = (WpfApplication.Current.MainWindow.ActualHeight - base.Height) / 2;
+                base.Left = (SystemParameters.PrimaryScreenWidth - base.Width) / 2;
+                base.Top = (SystemParameters.PrimaryScreenHeight - base.Height) / 2;
                 await Task.Delay(500);
             });
             await Check("shot 11-accounts-zh-1100", () => Shot(dir, "11-accounts-zh-1100"));
@@ -1010,6 +1012,7 @@ public partial class MainWindow : Window, IWindowHost
                 u.GameLanguage = originalGameLanguage;
                 u.ClientPath = originalClientPath;
                 u.SelectedGameAccounts = originalSelection;
+                u.LaunchesByLanguage = originalLaunches;
             });
             // The close step is recorded as passed before it is tried, so the first report already
             // lists it. If the window stays open, steps[^1] replaces this entry and the report is

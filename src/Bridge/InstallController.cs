@@ -240,7 +240,7 @@ public sealed class InstallController
             existing,
             clientSize = 6L * 1024 * 1024 * 1024,
             free = recommended == null ? -1L : SelfInstaller.FreeBytes(recommended),
-            createShortcuts = SelfTestShortcutDir == null,
+            createShortcuts = SelfTestShortcutDir != null || !DryRun,
             dryRun = DryRun,
         };
     }

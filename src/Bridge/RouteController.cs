@@ -40,7 +40,7 @@ public sealed partial class RouteController
             // The flag is set before the probe task starts, so the view returned just below
             // already reports measuring; Task.Run may not have begun yet. The probe itself runs in
             // the background and reports later through a route.state event.
-            if (PlannerHasRelays(routing) && MeasuresStale())
+            if (PlannerHasRelays(routing) && MeasuresStale(routing))
             {
                 lock (_sync)
                 {
@@ -115,13 +115,14 @@ public sealed partial class RouteController
         return routing;
     }
 
-    private bool MeasuresStale()
+    private bool MeasuresStale(RoutingDto routing)
     {
         lock (_sync)
         {
-            // Stale when nothing has been measured yet, or when any single entry is older than
-            // MeasureTtl (10 minutes).
-            return _measures.Count == 0 || _measures.Values.Any(m => DateTime.UtcNow - m.AtUtc > MeasureTtl);
+            // Stale when nothing has been measured yet, when a route has no entry, or when any
+            // single entry is older than MeasureTtl (10 minutes).
+            return _measures.Count == 0 || routing.Routes.Any(r => !_measures.ContainsKey(r.Id))
+                || _measures.Values.Any(m => DateTime.UtcNow - m.AtUtc > MeasureTtl);
         }
     }
 
@@ -228,7 +229,7 @@ public sealed partial class RouteController
 
         if (choice == "auto")
         {
-            if (MeasuresStale())
+            if (MeasuresStale(routing))
             {
                 // One attempt with a 1.5 s timeout, compared with the three attempts used for
                 // player-requested probes. This keeps the wait before launch short.

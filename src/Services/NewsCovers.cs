@@ -97,11 +97,10 @@ public sealed class NewsCovers : IDisposable
                 SaveCache(cacheKey, bytes, mime);
                 return DataUrl(bytes, mime);
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
-                // Any other failure moves on to the next candidate. Cancellation passes the filter
-                // and ends the load, including an HttpClient timeout, which is raised as
-                // TaskCanceledException.
+                // Any other failure, an HttpClient timeout included, moves on to the next candidate.
+                // Only the caller's cancellation passes the filter and ends the load.
                 Log.Warn($"News cover: {candidate} — {ex.GetType().Name}: {ex.Message}");
             }
         }

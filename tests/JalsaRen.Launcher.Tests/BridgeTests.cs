@@ -162,4 +162,13 @@ public class BridgeTests
             new LiveDiagEnvironment(h.Core.Config.ClientPath, h.Core.Config.GameLanguage, h.Core.Api, () => [], http), null, CancellationToken.None);
         Assert.Equal("ok", report.Items.Single(i => i.Id == "api").Status);
     }
+
+    [Fact]
+    public async Task ANewsCoverWhoseSourceNeverAnswersIsNull()
+    {
+        using var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        using var covers = new NewsCovers(() => []);
+        Assert.Null(await covers.GetAsync($"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/news/a.png", CancellationToken.None));
+    }
 }

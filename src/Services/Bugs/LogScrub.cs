@@ -33,7 +33,7 @@ public static partial class LogScrub
     }
 
     // r2client on the command line: "log" "<session ticket>" <lang> <startarg...>
-    [GeneratedRegex(@"(?i)(?<pre>r2client(?:_zh|_ko|_run)?\.exe""?\s+[^\s""]+\s+)[^\s""]+")]
+    [GeneratedRegex(@"(?i)(?<pre>r2client(?:_zh|_ko|_run)?\.exe""?\s+""?[^\s""]+""?\s+""?)[^\s""]+")]
     private static partial Regex ClientCmdRx();
 
     [GeneratedRegex(@"(?i)\b(ticket\s*[=:]\s*)[^\s,;]+")]
