@@ -13,7 +13,6 @@ using Microsoft.Web.WebView2.Wpf;
 using JalsaRen.Launcher.Services;
 using JalsaRen.Launcher.Services.Api;
 using JalsaRen.Launcher.Bridge;
-using WpfApplication = System.Windows.Application;
 
 namespace JalsaRen.Launcher;
 
