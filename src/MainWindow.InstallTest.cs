@@ -8,8 +8,8 @@ namespace JalsaRen.Launcher;
 
 public partial class MainWindow : Window, IWindowHost {
   private sealed partial class InstallTest {
-    internal async Task install_runTest() {
-      await install_setLang("ru");
+    internal async Task RefuseDesktop() {
+      await SetLang("ru");
       // Forces installedDir to null so the dialog opens as though nothing is installed yet.
       await core.ExecuteScriptAsync($"Install.show(Object.assign({statusJson}, {{ installedDir: null }}))");
       await WaitView("install");
@@ -24,7 +24,7 @@ public partial class MainWindow : Window, IWindowHost {
       await CheckOtherLangs();
     }
 
-    internal async Task install_runTest2() {
+    internal async Task InstallWithShortcuts() {
       // Removes output from earlier runs so the existence checks below prove this install made it.
       if (Directory.Exists(System.IO.Path.Combine(dir, "installed"))) Directory.Delete(System.IO.Path.Combine(dir, "installed"), true);
       var shortcutRoot = owner._core.Install.SelfTestShortcutDir;
@@ -56,7 +56,7 @@ public partial class MainWindow : Window, IWindowHost {
         throw new InvalidOperationException("client path changed: " + owner._core.Config.ClientPath);
     }
 
-    internal async Task install_runTest3() {
+    internal async Task CloseDialog() {
       await core.ExecuteScriptAsync("Install.close()");
       await owner.WaitJs("document.getElementById('inst-overlay').hidden", 3000);
     }
@@ -66,7 +66,7 @@ public partial class MainWindow : Window, IWindowHost {
       await Task.Delay(250);
     }
 
-    internal async Task install_setLang(string lang) {
+    internal async Task SetLang(string lang) {
       await core.ExecuteScriptAsync($"document.querySelector('.lang-switch [data-lang=\"{lang}\"]').click()");
       // The page reports Chinese as "zh-CN", not the switch's "zh".
       await owner.WaitJs($"document.documentElement.lang === '{(lang == "zh" ? "zh-CN" : lang)}'", 5000);
@@ -89,10 +89,10 @@ public partial class MainWindow : Window, IWindowHost {
     /// <summary>The open dialog in zh and ko: its text follows the language switch; then back to ru.</summary>
     internal async Task CheckOtherLangs() {
       foreach (var (lang, script) in new[] { ("zh", "[\\u4e00-\\u9fff]"), ("ko", "[\\uac00-\\ud7af]") }) {
-        await install_setLang(lang);
+        await SetLang(lang);
         await owner.WaitJs($"/{script}/.test(document.querySelector('.inst-panel').textContent)", 3000);
       }
-      await install_setLang("ru");
+      await SetLang("ru");
     }
   }
 }

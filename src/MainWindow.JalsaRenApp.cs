@@ -9,38 +9,38 @@ public partial class MainWindow
 {
     private sealed partial class JalsaRenApp
     {
-        internal async Task TopupButtonLocalizedAsync()
+        internal async Task TopupBridgeRefusalsAsync()
         {
             // window.__t is reset before each call so a result left by an earlier call cannot
             // satisfy the wait that follows. Top-up of 50 coins must be rejected with
             // invalid_amount.
             await core.ExecuteScriptAsync("window.__t = null; Bridge.call('account.topup.create', {coins: 50, method: 'sbp'}).then(() => window.__t = 'ok', (e) => window.__t = e.code)");
-            await ayz.WaitJs("window.__t === 'invalid_amount'", 5000);
+            await driver.WaitJs("window.__t === 'invalid_amount'", 5000);
             // A plain http checkout link must be rejected with bad_url.
             await core.ExecuteScriptAsync("window.__t = null; Bridge.call('topup.openCheckout', {url: 'http://evil.example/x'}).then(() => window.__t = 'ok', (e) => window.__t = e.code)");
-            await ayz.WaitJs("window.__t === 'bad_url'", 5000);
+            await driver.WaitJs("window.__t === 'bad_url'", 5000);
         }
 
         internal async Task TroubleshootLocalizedAsync()
         {
-            await aza("ru");
+            await switchLang("ru");
             await core.ExecuteScriptAsync("Troubleshoot.show('client_removed', null)");
-            await azb("problem");
+            await waitPanel("problem");
             await core.ExecuteScriptAsync("document.querySelector('.ts-step[data-action=\"antivirus\"] .btn').click()");
-            await azb("antivirus");
-            await ayz.WaitJs("document.querySelectorAll('.ts-av-steps li').length === 5 && document.querySelector('.ts-path-value').textContent.includes('fake_client')", 3000);
-            await ayz.Shot(dir, "ts-antivirus-ru");
+            await waitPanel("antivirus");
+            await driver.WaitJs("document.querySelectorAll('.ts-av-steps li').length === 5 && document.querySelector('.ts-path-value').textContent.includes('fake_client')", 3000);
+            await driver.Shot(dir, "ts-antivirus-ru");
             await core.ExecuteScriptAsync("document.querySelector('.ts-foot .link').click()");
-            await azb("problem");
-            await azc();
+            await waitPanel("problem");
+            await closePanel();
             await core.ExecuteScriptAsync("Troubleshoot.show('update_dir_no_access', null)");
-            await azb("problem");
+            await waitPanel("problem");
             await core.ExecuteScriptAsync("document.querySelector('.ts-step[data-action=\"run_admin\"] .btn').click()");
-            await azb("admin");
-            await ayz.Shot(dir, "ts-run-admin-ru");
+            await waitPanel("admin");
+            await driver.Shot(dir, "ts-run-admin-ru");
             // Either end state is accepted: an action button appears, or the text reports admin
             // rights are already held.
-            await ayz.WaitJs(
+            await driver.WaitJs(
                 "!!document.querySelector('#ts-overlay .ts-actions .btn') || document.querySelector('#ts-overlay .ts-text').textContent === I18n.t('ts.admin.already')",
                 5000);
             // ExecuteScriptAsync returns the script result as JSON, so a boolean comes back as the
@@ -55,17 +55,17 @@ public partial class MainWindow
                 await WaitUntil(() => LogLines() > from, 5000);
             }
 
-            await azc();
+            await closePanel();
             await core.ExecuteScriptAsync("Troubleshoot.show('client_crashed', null)");
-            await azb("problem");
+            await waitPanel("problem");
             await core.ExecuteScriptAsync("document.querySelector('.ts-step[data-action=\"report\"] .btn').click()");
-            await azb("report");
-            await ayz.WaitJs("document.querySelectorAll('.ts-report-list li').length >= 3", 60000);
-            await ayz.WaitJs(
+            await waitPanel("report");
+            await driver.WaitJs("document.querySelectorAll('.ts-report-list li').length >= 3", 60000);
+            await driver.WaitJs(
                 "[...document.querySelectorAll('.ts-report-list li')].some((l) => l.dataset.id === 'system')", 3000);
-            await ayz.Shot(dir, "ts-report-preview-ru");
+            await driver.Shot(dir, "ts-report-preview-ru");
             await core.ExecuteScriptAsync("document.querySelector('.ts-actions .btn').click()");
-            await ayz.WaitJs("document.querySelector('.ts-text.is-ok') && document.querySelector('.ts-text.is-ok').textContent.includes('.zip')", 30000);
+            await driver.WaitJs("document.querySelector('.ts-text.is-ok') && document.querySelector('.ts-text.is-ok').textContent.includes('.zip')", 30000);
             var zip = Directory.GetFiles(JalsaRen.Launcher.Services.Troubleshoot.SupportReport.ReportsDir, "jalsaren-report-*.zip");
             if (zip.Length == 0)
             {
@@ -88,8 +88,8 @@ public partial class MainWindow
                 }
             }
 
-            await ayz.Shot(dir, "ts-report-created-ru");
-            await azc();
+            await driver.Shot(dir, "ts-report-created-ru");
+            await closePanel();
         }
     }
 }

@@ -53,7 +53,7 @@ public partial class MainWindow : Window
         await core.ExecuteScriptAsync("document.querySelector('#topup-overlay .ts-foot-right .btn').click()");
         await Task.Delay(800);
         // Clicks the footer button again only if it still exists.
-        await core.ExecuteScriptAsync(TopupWait);
+        await core.ExecuteScriptAsync(ClickTopupFootIfShown);
         await WaitJs("document.querySelector('.topup-panel').dataset.view === 'done'", 8000);
         await WaitJs("document.querySelector('#topup-overlay .ts-summary').classList.contains('is-ok')", 3000);
         await Shot(dir, "topup-done-zh");
@@ -63,7 +63,7 @@ public partial class MainWindow : Window
         await WaitJs("document.getElementById('topup-overlay').hidden", 3000);
     }
 
-    const string TopupWait = "var b=document.querySelector('#topup-overlay .ts-foot-right .btn'); if(b) b.click();";
+    const string ClickTopupFootIfShown = "var b=document.querySelector('#topup-overlay .ts-foot-right .btn'); if(b) b.click();";
 
     #endregion
 }

@@ -6,7 +6,7 @@ public partial class MainWindow
 {
     private sealed partial class SmokeSession
     {
-        internal async Task autofillHalfAsync()
+        internal async Task TopupFormMethodsAsync()
         {
             await core.ExecuteScriptAsync("document.getElementById('btn-topup').click()");
 

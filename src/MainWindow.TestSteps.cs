@@ -27,7 +27,7 @@ public partial class MainWindow : Window, IWindowHost
             // Resetting __t first keeps a value from an earlier step from satisfying the wait;
             // success stores 'ok', so only a server_offline rejection passes.
             await core.ExecuteScriptAsync("window.__t = null; Bridge.call('game.play', {}).then(() => window.__t = 'ok', e => window.__t = e.code)");
-            await awd.awa.auj.WaitJs("window.__t === 'server_offline'", 10000);
+            await run.window.driver.WaitJs("window.__t === 'server_offline'", 10000);
             // Checked after the refusal has arrived, so any ticket request from this call is
             // already logged.
             if (MainWindow.LogContainsSince("[mock-api] ticket", logStart))
@@ -39,20 +39,20 @@ public partial class MainWindow : Window, IWindowHost
             // Both fields are joined as "enabled:changed", so the wait needs enabled and changed
             // both false.
             await core.ExecuteScriptAsync("window.__t = null; Bridge.call('client.poll').then((r) => window.__t = r.enabled + ':' + r.changed, e => window.__t = e.code)");
-            await awd.awa.auj.WaitJs("window.__t === 'false:false'", 5000);
+            await run.window.driver.WaitJs("window.__t === 'false:false'", 5000);
         }
 
         internal async Task PlayButtonStarts()
         {
             await core.ExecuteScriptAsync("document.getElementById('btn-play').click()");
-            await awd.awa.auj.WaitJs("document.getElementById('btn-play').dataset.state === 'started'", 15000);
+            await run.window.driver.WaitJs("document.getElementById('btn-play').dataset.state === 'started'", 15000);
         }
 
         internal async Task SupportTabListsTickets()
         {
             await core.ExecuteScriptAsync("document.getElementById('tab-support').click()");
-            await awd.awa.auj.WaitJs("document.querySelectorAll('#support-list .sup-item').length === 4", 8000);
-            await awd.awa.auj.WaitJs("document.querySelector('.support-foot').textContent.includes('R →')", 3000);
+            await run.window.driver.WaitJs("document.querySelectorAll('#support-list .sup-item').length === 4", 8000);
+            await run.window.driver.WaitJs("document.querySelector('.support-foot').textContent.includes('R →')", 3000);
             await Task.Delay(500);
         }
 
@@ -60,7 +60,7 @@ public partial class MainWindow : Window, IWindowHost
         {
             await core.ExecuteScriptAsync("[...document.querySelectorAll('#support-list .sup-item')].find((n) => n.textContent.includes('2771')).querySelector('.sup-head').click()");
             // Passes only once a reply block is shown and the badge is hidden together.
-            await awd.awa.auj.WaitJs("!!document.querySelector('#support-list .sup-block--reply') && document.getElementById('support-badge').hidden", 5000);
+            await run.window.driver.WaitJs("!!document.querySelector('#support-list .sup-block--reply') && document.getElementById('support-badge').hidden", 5000);
             await Task.Delay(1000);
         }
     }

@@ -18,7 +18,7 @@ public partial class MainWindow : Window, IWindowHost
         internal async Task LogoutAsync()
         {
             await core.ExecuteScriptAsync("document.getElementById('btn-logout').click()");
-            await awd.awa.auj.WaitJs("document.body.dataset.screen === 'login'", 10000);
+            await run.window.driver.WaitJs("document.body.dataset.screen === 'login'", 10000);
             await Task.Delay(500);
         }
 
@@ -27,44 +27,44 @@ public partial class MainWindow : Window, IWindowHost
             await core.ExecuteScriptAsync("document.getElementById('acc-current').click()");
             // The bridge is called directly after the button is seen disabled, so the backend
             // limit is checked and not just the UI.
-            await awd.awa.auj.WaitJs("document.getElementById('acc-new-btn').disabled === true", 5000);
+            await run.window.driver.WaitJs("document.getElementById('acc-new-btn').disabled === true", 5000);
             // Clearing window.__t first keeps a value from an earlier run from satisfying the
             // wait. The result is the error code plus whether retryAfterSec is positive, so a pass
             // needs exactly 'subaccount_limit:true'.
             await core.ExecuteScriptAsync("window.__t = null; Bridge.call('game.accounts.create', {}).then(() => window.__t = 'ok', e => window.__t = e.code + ':' + (e.retryAfterSec > 0))");
-            await awd.awa.auj.WaitJs("window.__t === 'subaccount_limit:true'", 5000);
+            await run.window.driver.WaitJs("window.__t === 'subaccount_limit:true'", 5000);
         }
 
         internal async Task SwitchAccountAsync()
         {
             // Index 1 requires at least two account rows.
             await core.ExecuteScriptAsync("document.querySelectorAll('#acc-list .acc-row')[1].querySelector('.acc-row-main').click()");
-            await awd.awa.auj.WaitJs("document.getElementById('btn-play').disabled === true", 5000);
+            await run.window.driver.WaitJs("document.getElementById('btn-play').disabled === true", 5000);
             await core.ExecuteScriptAsync("document.getElementById('acc-current').click()");
-            await awd.awa.auj.WaitJs("!document.getElementById('acc-pop').hidden", 3000);
+            await run.window.driver.WaitJs("!document.getElementById('acc-pop').hidden", 3000);
         }
 
         internal async Task LogoutFromAccountMenuAsync()
         {
             await core.ExecuteScriptAsync("document.getElementById('acc-current').click()");
             await core.ExecuteScriptAsync("document.getElementById('btn-logout').click()");
-            await awd.awa.auj.WaitJs("document.body.dataset.screen === 'login'", 10000);
+            await run.window.driver.WaitJs("document.body.dataset.screen === 'login'", 10000);
         }
 
         internal async Task SwitchToKoreanAsync()
         {
             await core.ExecuteScriptAsync("document.querySelector('.lang-switch [data-lang=\"ko\"]').click()");
             // A non-empty button label is also required, not just the lang attribute.
-            await awd.awa.auj.WaitJs("document.documentElement.lang === 'ko' && document.getElementById('btn-get-code').textContent.trim().length > 0", 5000);
+            await run.window.driver.WaitJs("document.documentElement.lang === 'ko' && document.getElementById('btn-get-code').textContent.trim().length > 0", 5000);
             await Task.Delay(500);
         }
 
         internal async Task MinimizeAndRestoreAsync()
         {
             await core.ExecuteScriptAsync("document.getElementById('btn-minimize').click()");
-            await WaitUntil(awd.awa.avz, 3000);
-            awd.awa.auj.WindowState = WindowState.Normal;
-            awd.awa.auj.Activate();
+            await WaitUntil(run.window.isMinimized, 3000);
+            run.window.driver.WindowState = WindowState.Normal;
+            run.window.driver.Activate();
             await Task.Delay(500);
         }
     }
@@ -79,7 +79,7 @@ public partial class MainWindow : Window, IWindowHost
 
         internal bool IsThemeApplied()
         {
-            return scope.awd.awa.auj._core.Config.Theme == next;
+            return scope.run.window.driver._core.Config.Theme == next;
         }
 
         internal void RestoreTheme(UserSettings u)
@@ -169,7 +169,7 @@ public partial class MainWindow : Window, IWindowHost
             {
                 // This runs even when a check throws. It resets the client path and declined
                 // folders and removes the moved copy, so later tests start from the fake client.
-                owner._core.Config.UpdateUser(delegate(UserSettings u)
+                owner._core.Config.UpdateUser(u =>
                 {
                     u.ClientPath = owner._fakeClientDir;
                     u.DeclinedClientDirs = null;

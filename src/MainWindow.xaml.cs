@@ -23,7 +23,7 @@ namespace JalsaRen.Launcher;
 public partial class MainWindow : Window, IWindowHost
 {
     /// <summary>Settings put back once the check is done; the self-test must not change the real user.</summary>
-    Launcher.Services.UserSettings? _selfTestOriginal;
+    UserSettings? _selfTestOriginal;
 
     /// <summary>Empty directory used as the fake client for the Play(dryRun) check.</summary>
     string? _fakeClientDir;
@@ -379,7 +379,7 @@ public partial class MainWindow : Window, IWindowHost
     {
         // Only these five fields are copied, and the finally in RunSelfTestAsync writes back
         // exactly these five.
-        _selfTestOriginal = new Launcher.Services.UserSettings
+        _selfTestOriginal = new UserSettings
         {
             Language = _core.Config.User.Language,
             GameLanguage = _core.Config.User.GameLanguage,
@@ -526,7 +526,7 @@ public partial class MainWindow : Window, IWindowHost
                 // Contains("true") test.
                 while (!(await core.ExecuteScriptAsync("window.__authCode === '000000'")).Contains("true"))
                 {
-                    if (!base.IsVisible) throw new OperationCanceledException("Self-test canceled while waiting for the code email");
+                    if (!IsVisible) throw new OperationCanceledException("Self-test canceled while waiting for the code email");
                     await core.ExecuteScriptAsync("document.getElementById('login-action').click()");
                     await Task.Delay(300);
                 }
@@ -559,7 +559,7 @@ public partial class MainWindow : Window, IWindowHost
                 {
                     // WorldState is static on the mock. The finally below sets it back to "online"
                     // even if one of these steps throws.
-                    JalsaRen.Launcher.Services.Api.MockApiHandler.WorldState = "restarting";
+                    MockApiHandler.WorldState = "restarting";
                     var fromLine = await ForceServerPollAsync();
                     await WaitJs("document.getElementById('btn-play').disabled === true"
                         + " && /restart/i.test(document.getElementById('btn-play').title)"
@@ -580,7 +580,7 @@ public partial class MainWindow : Window, IWindowHost
 
                 await Check("live status: server offline -> Play is off with 'unavailable' text", async () =>
                 {
-                    JalsaRen.Launcher.Services.Api.MockApiHandler.WorldState = "offline";
+                    MockApiHandler.WorldState = "offline";
                     var fromLine = await ForceServerPollAsync();
                     await WaitJs("document.getElementById('btn-play').disabled === true"
                         + " && /недоступен/i.test(document.getElementById('btn-play').title)"
@@ -600,7 +600,7 @@ public partial class MainWindow : Window, IWindowHost
 
                 await Check("live status: server back online -> Play comes back by itself", async () =>
                 {
-                    JalsaRen.Launcher.Services.Api.MockApiHandler.WorldState = "online";
+                    MockApiHandler.WorldState = "online";
                     var fromLine = await ForceServerPollAsync();
                     await WaitJs("document.getElementById('btn-play').disabled !== true"
                         + " && document.getElementById('server-banner').hidden === true");
@@ -619,7 +619,7 @@ public partial class MainWindow : Window, IWindowHost
             finally
             {
                 // Whatever happens, the mock must not stay in an outage for the rest of the steps.
-                JalsaRen.Launcher.Services.Api.MockApiHandler.WorldState = "online";
+                MockApiHandler.WorldState = "online";
             }
 
             // Play (dryRun): no external window; the result and the event go through the bridge.
@@ -942,9 +942,9 @@ public partial class MainWindow : Window, IWindowHost
             await Check("balance via bridge", RunBalanceBridgeTestAsync);
             await Check("balance in ru and ko", RunBalanceLangTestAsync);
             await Check("top-up form in zh and ru, site button", RunTopupUiTestAsync);
-            await Check("top-up form: crypto refused, sbp 1000 accepted", Smoke.autofillHalfAsync);
+            await Check("top-up form: crypto refused, sbp 1000 accepted", Smoke.TopupFormMethodsAsync);
             await Check("top-up: waiting, then done", () => ShootTopup(core, dir));
-            await Check("top-up via bridge: invalid_amount, bad_url", LocalizedSteps.TopupButtonLocalizedAsync);
+            await Check("top-up via bridge: invalid_amount, bad_url", LocalizedSteps.TopupBridgeRefusalsAsync);
             await Check("site.open refuses '../evil'", RunSiteGuardTestAsync);
 
             // Native splash smoke test: the update window constructs, opens and closes
@@ -965,11 +965,11 @@ public partial class MainWindow : Window, IWindowHost
 
             await Check("window 1100x680", async () =>
             {
-                base.WindowState = WindowState.Normal;
-                base.Width = 1100; base.Height = 680;
-                base.WindowStartupLocation = WindowStartupLocation.CenterScreen;
-                base.Left = (SystemParameters.PrimaryScreenWidth - base.Width) / 2;
-                base.Top = (SystemParameters.PrimaryScreenHeight - base.Height) / 2;
+                WindowState = WindowState.Normal;
+                Width = 1100; Height = 680;
+                WindowStartupLocation = WindowStartupLocation.CenterScreen;
+                Left = (SystemParameters.PrimaryScreenWidth - Width) / 2;
+                Top = (SystemParameters.PrimaryScreenHeight - Height) / 2;
                 await Task.Delay(500);
             });
             await Check("shot 11-accounts-zh-1100", () => Shot(dir, "11-accounts-zh-1100"));
@@ -989,11 +989,11 @@ public partial class MainWindow : Window, IWindowHost
             await Check("minimize via titlebar button", async () =>
             {
                 await core.ExecuteScriptAsync("document.getElementById('btn-minimize').click()");
-                await WaitUntil(() => base.WindowState == WindowState.Minimized, 3000);
+                await WaitUntil(() => WindowState == WindowState.Minimized, 3000);
                 // The window is restored and activated after the minimize, so the optional mouse
                 // drag starts on a normal, focused window.
-                base.WindowState = WindowState.Normal;    // restore for the next check (mouse drag)
-                base.Activate();
+                WindowState = WindowState.Normal;    // restore for the next check (mouse drag)
+                Activate();
             });
 
             // Window drag by the titlebar with real mouse input; opt-in (--mouse).
@@ -1053,7 +1053,7 @@ public partial class MainWindow : Window, IWindowHost
         // truncated to whole pixels.
         var width = (int)splash.ActualWidth;
         var height = (int)splash.ActualHeight;
-        var bmp = new System.Windows.Media.Imaging.RenderTargetBitmap(
+        var bmp = new RenderTargetBitmap(
             width, height, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
         bmp.Render(splash);
         var encoder = new PngBitmapEncoder();
@@ -1071,13 +1071,13 @@ public partial class MainWindow : Window, IWindowHost
     {
         // Each call overwrites selftest.json, so the last write wins.
         var path = Path.Combine(dir, "selftest.json");
-        var json = System.Text.Json.JsonSerializer.Serialize(new
+        var json = JsonSerializer.Serialize(new
         {
             ok,
             totalMs = total.ElapsedMilliseconds,
             log = Log.CurrentFile,
             steps,
-        }, new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
+        }, new JsonSerializerOptions { WriteIndented = true });
         return File.WriteAllTextAsync(path, json);
     }
 
@@ -1086,21 +1086,21 @@ public partial class MainWindow : Window, IWindowHost
     /// </summary>
     private async Task DragByTitlebarAsync()
     {
-        base.WindowState = WindowState.Normal;
-        base.Activate();
+        WindowState = WindowState.Normal;
+        Activate();
         await Task.Delay(400);
-        var startLeft = base.Left;
-        var startTop = base.Top;
+        var startLeft = Left;
+        var startTop = Top;
         // The point is 45% across and 22 DIP down from the top of the window. PointToScreen turns
         // it into screen pixels, which is the unit SetCursorPos takes.
-        var from = base.PointToScreen(new System.Windows.Point(base.ActualWidth * 0.45, 22));
+        var from = PointToScreen(new System.Windows.Point(ActualWidth * 0.45, 22));
 
-        Services.Native.GetCursorPos(out var saved);
+        Native.GetCursorPos(out var saved);
         try
         {
-            Services.Native.SetCursorPos((int)from.X, (int)from.Y);
+            Native.SetCursorPos((int)from.X, (int)from.Y);
             await Task.Delay(200);
-            Services.Native.PrimaryButton(true);
+            Native.PrimaryButton(true);
             await Task.Delay(300);
             // several steps so that the move comes through (drag threshold)
             for (var i = 1; i <= 12; i++)
@@ -1108,7 +1108,7 @@ public partial class MainWindow : Window, IWindowHost
                 // Twelve moves of (8, 5) pixels carry the cursor 96 px right and 60 px down in
                 // total. Even at 200% display scale that is 48 x 30 DIP, which clears the 20 x 10
                 // DIP minimum checked below.
-                Services.Native.SetCursorPos((int)from.X + i * 8, (int)from.Y + i * 5);
+                Native.SetCursorPos((int)from.X + i * 8, (int)from.Y + i * 5);
                 await Task.Delay(30);
             }
         }
@@ -1116,16 +1116,16 @@ public partial class MainWindow : Window, IWindowHost
         {
             // The button is released in finally, so an exception inside the drag never leaves the
             // primary button held down. The cursor then goes back to where it was saved.
-            Services.Native.PrimaryButton(false);
+            Native.PrimaryButton(false);
             await Task.Delay(300);
-            Services.Native.SetCursorPos(saved.X, saved.Y);
+            Native.SetCursorPos(saved.X, saved.Y);
         }
 
-        var dx = base.Left - startLeft;
-        var dy = base.Top - startTop;
+        var dx = Left - startLeft;
+        var dy = Top - startTop;
         Log.Info($"[selftest] window moved by dx={dx:0} dy={dy:0} (DIP)");
-        base.Left = startLeft;
-        base.Top = startTop;
+        Left = startLeft;
+        Top = startTop;
         // Both axes must have moved. The window is put back at its start position before this
         // test, so a failed drag leaves it where it was.
         if (Math.Abs(dx) < 20 || Math.Abs(dy) < 10)
