@@ -108,7 +108,7 @@ public partial class App : Application
 
         // Another instance for this folder asks to be activated — surface this window.
         _activateWait = ThreadPool.RegisterWaitForSingleObject(_activateEvent, (_, _) =>
-            Dispatcher.InvokeAsync(window.ActivateFromOtherInstance), null, -1, false);
+            Dispatcher.InvokeAsync(window.ActivateFromOtherInstance), null, Timeout.Infinite, false);
 
         window.Show();
     }
@@ -126,7 +126,7 @@ public partial class App : Application
             switch (updater.OnStartup())
             {
                 case StartupDecision.Rollback:
-                    Log.Warn($"Self-update: {LauncherCore.AppVersion} did not start {2} times — rolling back");
+                    Log.Warn($"Self-update: {LauncherCore.AppVersion} did not start {SelfUpdater.MaxUnconfirmedStarts} times — rolling back");
                     SelfUpdateRunner.PreloadAssemblies();
                     // A null result means nothing was rolled back, and the current version keeps
                     // starting.

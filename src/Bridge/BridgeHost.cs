@@ -8,7 +8,7 @@ using JalsaRen.Launcher.Services.Update;
 namespace JalsaRen.Launcher.Bridge;
 
 /// <summary>
-/// IPC between the React UI and the native launcher (§2.6, §10.1-§10.3).
+/// IPC between the HTML/JS page (ui/js/bridge.js) and the native launcher.
 ///
 /// Protocol (one-way each direction via WebView2 messaging):
 ///   JS → .NET:  { id:number, cmd:string, args?:object }

@@ -25,9 +25,9 @@ public sealed class BugReportController(LauncherCore core)
     {
         bridge.Register("bugs.env", _ => new
         {
-            categories = BugUpload.Categories, maxFiles = 5,
-            maxFileKb = 120, maxTextChars = 4000,
-            maxImageBytes = 41943040,
+            categories = BugUpload.Categories, maxFiles = BugUpload.MaxShots,
+            maxFileKb = 120, maxTextChars = BugUpload.TextMax,
+            maxImageBytes = ImageShrink.MaxInputBytes,
             gameFolder = GameScreenshots.Folder(_core.Config.ClientPath),
             hasGameShots = GameScreenshots.Recent(_core.Config.ClientPath, 1).Count > 0,
             draft = DraftView(),
@@ -125,14 +125,14 @@ public sealed class BugReportController(LauncherCore core)
     private async Task<object> AddAsync(string source, byte[] bytes)
     {
         // Проверка до обработки: лишний раз не декодировать картинку.
-        lock (_sync) if (_draft.Count >= 5)
+        lock (_sync) if (_draft.Count >= BugUpload.MaxShots)
                 throw new LauncherException("bug_too_many_shots", "Five screenshots at most");
         var image = await Task.Run(() => ImageShrink.Prepare(bytes)); // декодирование и сжатие: UI-поток не трогаем
         lock (_sync)
         {
             // This is checked again because the lock is released while Prepare runs, so concurrent
             // adds may have filled the draft in the meantime.
-            if (_draft.Count >= 5)
+            if (_draft.Count >= BugUpload.MaxShots)
                 throw new LauncherException("bug_too_many_shots", "Five screenshots at most");
             // The draft id is the first 10 hex chars of a new GUID.
             var id = Guid.NewGuid().ToString("N")[..10];
@@ -154,7 +154,7 @@ public sealed class BugReportController(LauncherCore core)
                     file = d.Source.StartsWith("game:", StringComparison.Ordinal) ? d.Source[5..] : null,
                     thumb = d.Image.Thumb, width = d.Image.Width, height = d.Image.Height, bytes = d.Image.Jpeg.Length,
                 }).ToArray(),
-                max = 5,
+                max = BugUpload.MaxShots,
             };
     }
 
@@ -193,7 +193,7 @@ public sealed class BugReportController(LauncherCore core)
                 // The tail of the log is kept, where the latest entries are. 393216 chars at no
                 // more than 4 UTF-8 bytes each give at most 1572864 bytes. Reaching this branch
                 // means the text has at least 524288 chars, so the slice is always in range.
-                if (data.Length > 1572864) data = Encoding.UTF8.GetBytes(log.Text[^393216..]);
+                if (data.Length > BugUpload.MaxLogBytes) data = Encoding.UTF8.GetBytes(log.Text[^393216..]);
                 parts.Add(new BugPart("log", log.Name, data));
             }
 

@@ -41,7 +41,7 @@ public sealed class InstallController
         bridge.Register("install.pickFolder", (args) =>
         {
             var current = Str(args, "current");
-            // A non-empty folder not already named JalsaRen gets an
+            // A non-empty folder not already named JalsaRen gets a
             // JalsaRen subfolder.
             var folder = window.PickFolder(Str(args, "title"),
                 current != null && Directory.Exists(current) ? current : null);
@@ -166,7 +166,7 @@ public sealed class InstallController
                 previous = null;
             // A client inside the launcher folder or at a bad place would
             // move along with the install.
-            var gameRunning = clientExists
+            var clientMovesAlong = clientExists
                               && !InstallLocation.IsShellRoot(clientDir, folders)
                               && (InstallLocation.IsUnder(clientDir, launcherDir)
                                   || InstallLocation.IsBadPlace(InstallLocation.ClassifyPath(
@@ -175,13 +175,13 @@ public sealed class InstallController
             {
                 clientPath = clientDir,
                 found = clientExists,
-                separate = gameRunning,
+                separate = clientMovesAlong,
                 // A client in a temp folder that may get swept away.
                 hostile = clientExists
                            && InstallLocation.ClassifyPath(clientDir, folders)
                                is LaunchLocation.ZipTemp or LaunchLocation.Temp,
                 // Only measured when the client would move along.
-                size = gameRunning ? ClientMover.Measure(clientDir).Bytes : 0L,
+                size = clientMovesAlong ? ClientMover.Measure(clientDir).Bytes : 0L,
             };
         }
         else if (location == LaunchLocation.Dev)

@@ -11,7 +11,7 @@ namespace JalsaRen.Launcher.Bridge;
 /// <summary>
 /// The whole application surface: a typed command vocabulary over the services
 /// in <c>Services/</c>. Channels, methods and the event list are the frozen
-/// contract with <c>Assets/Web/app.ts</c>.
+/// contract with the page's scripts in <c>ui/js/</c>.
 /// </summary>
 public sealed partial class LauncherCore : IDisposable
 {
@@ -72,9 +72,9 @@ public sealed partial class LauncherCore : IDisposable
     public IReadOnlyList<string> ClientMirrorUrls()
         => _updates?.ProbeUrls() ?? [];
     // The update version the game files software-verified clean for (null if
-    // not yet checked or dirty) — the .start-challenge proof.
+    // not yet checked or dirty), sent with the ticket request.
     public string? ClientVerifiedVersion => _updates?.VerifiedVersion;
-    // True while a game-file repair is downloading — start-challenge must not
+    // True while a game-file repair is downloading — game.play must not
     // send the player to the game on a half-rebuilt client.
     public bool ClientUpdateBusy => _updates?.Busy ?? false;
 
@@ -169,7 +169,7 @@ public sealed partial class LauncherCore : IDisposable
             psi.ArgumentList.Add(AppPaths.LogsDir);
             // Dispose only releases the process handle. Explorer keeps running.
             Process.Start(psi)?.Dispose();
-            return null; // fire-and-forget UI action (cosmetic spec R3)
+            return null; // fire-and-forget UI action
         });
         bridge.Register("shell.openUrl", args =>
         {
@@ -181,7 +181,7 @@ public sealed partial class LauncherCore : IDisposable
             // The AbsoluteUri Uri.TryCreate already validated, not the raw string.
             var psi = new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true };
             Process.Start(psi)?.Dispose();
-            return null; // cosmetic (spec R3)
+            return null; // cosmetic
         });
 
         // auth — 3.1.0 только e-mail OTP.
@@ -215,7 +215,7 @@ public sealed partial class LauncherCore : IDisposable
         bridge.RegisterAsync("account.balance", async _ => await Api.GetBalanceAsync(ct));
         // Open one account page by SERVER-advertised key — the URL is composed
         // here (per UI language) and reported back, never taken over the wire,
-        // so the page only ever lands on our own origin (spec-011 C2).
+        // so the page only ever lands on our own origin.
         // Dry-run-gated like launch/checkout: the URL is still reported.
         bridge.Register("site.open", args =>
         {
@@ -233,7 +233,7 @@ public sealed partial class LauncherCore : IDisposable
             return new { url, opened };
         });
 
-        // account: checkout topup (2.6.9, server-mediated)
+        // account: checkout topup (server-mediated)
         bridge.RegisterAsync("account.topup.create", async args =>
         {
             // Long yields null for a fraction such as 10.5, for a numeric string such as "100",
@@ -272,7 +272,7 @@ public sealed partial class LauncherCore : IDisposable
             var st = await Api.GetStatusAsync(ct);
             // Manifest-advertised client mirrors; null keeps the current ones.
             _updates?.SetMirrors(st.Client?.Mirrors);
-            // The manifest's next-launch language picker (SETTINGS_DESIGN).
+            // The manifest's next-launch language picker.
             Config.SetAvailableGameLanguages(st.Client?.Languages);
             _launcherUpdates?.OnStatus(st);
             // The launcher section's MinVersion takes precedence. The top-level field is the
@@ -306,7 +306,7 @@ public sealed partial class LauncherCore : IDisposable
             return new { o.DryRun, o.ProcessId, o.AlreadyRunning };
         });
 
-        // support — the user's own 1:1 support tickets (read-only; tech-spec-006 §6).
+        // support — the user's own 1:1 support tickets (read-only).
         bridge.RegisterAsync("support.list", async _ => await Api.GetSupportTicketsAsync(ct));
         bridge.RegisterAsync("support.seen", async args =>
         {
@@ -315,7 +315,7 @@ public sealed partial class LauncherCore : IDisposable
             return null;
         });
 
-        // Системное TNC-уведомление новости (tech-spec-008 §5.1): клик по
+        // Системное TNC-уведомление новости: клик по
         // нему сфокусирует окно — переключение на «Новости» делает UI,
         // только если этот экран НЕ изменён и без модалки. Фоллбэк —
         // тост в шелле. tag несёт id/slug/sentAt последней новости.
@@ -333,7 +333,7 @@ public sealed partial class LauncherCore : IDisposable
             return new { shown };
         });
 
-        // game.accounts — the user's characters (spec-008 §8.2-§8.4).
+        // game.accounts — the user's characters.
         // `selectedId` is resolved from the per-player persisted selection
         // clamped to existing (first-ever default = lowest id).
         bridge.RegisterAsync("game.accounts.list", async _ =>
@@ -353,7 +353,7 @@ public sealed partial class LauncherCore : IDisposable
             // Only a JSON integer is accepted. A missing, string or fractional id fails as
             // not_found.
             var id = Long(args, "id") ?? throw new LauncherException("not_found", "Game account id is required");
-            // Scoped per signed-in user (spec-008 §8.2); id validated against
+            // Scoped per signed-in user; id validated against
             // the current list by the UI (an unknown id just never resolves).
             var who = Auth.Account ?? throw new LauncherException("unauthorized", "Not signed in");
             Config.SetSelectedGameAccount(who.Id, id);
@@ -379,10 +379,10 @@ public sealed partial class LauncherCore : IDisposable
             var clientPath = Str(args, "clientPath");
             var language = Str(args, "language");
             // "auto" (follow the launcher UI language at each launch) is a
-            // wire value alongside the concrete codes (SETTINGS_DESIGN).
+            // wire value alongside the concrete codes.
             var gameLanguageGiven = args.ValueKind == JsonValueKind.Object
-                && args.TryGetProperty("gameLanguage", out var gl0)
-                && (gl0.ValueKind == JsonValueKind.String || gl0.ValueKind == JsonValueKind.Null);
+                && args.TryGetProperty("gameLanguage", out var gameLanguageEl)
+                && (gameLanguageEl.ValueKind == JsonValueKind.String || gameLanguageEl.ValueKind == JsonValueKind.Null);
             var gameLanguageRaw = Str(args, "gameLanguage");
             var gameLanguageFollow = gameLanguageGiven && (gameLanguageRaw is null || gameLanguageRaw == "auto");
 
@@ -410,9 +410,9 @@ public sealed partial class LauncherCore : IDisposable
             // Only JSON true or false are used. Any other value becomes null and leaves
             // MinimizeOnLaunch unchanged.
             var minimize = args.ValueKind == JsonValueKind.Object
-                && args.TryGetProperty("minimizeOnLaunch", out var ml0)
-                && (ml0.ValueKind == JsonValueKind.True || ml0.ValueKind == JsonValueKind.False)
-                ? ml0.GetBoolean() : (bool?)null;
+                && args.TryGetProperty("minimizeOnLaunch", out var minimizeEl)
+                && (minimizeEl.ValueKind == JsonValueKind.True || minimizeEl.ValueKind == JsonValueKind.False)
+                ? minimizeEl.GetBoolean() : (bool?)null;
             Config.UpdateUser(u =>
             {
                 if (clientPath is not null) u.ClientPath = clientPath;
@@ -453,7 +453,7 @@ public sealed partial class LauncherCore : IDisposable
         // OS drag-move on the next mouse-move (see MainWindow.ArmDrag).
         bridge.Register("window.drag", _ => { window.BeginDrag(); return null; });
         // Same for resize: the operator grabbed a named edge of the frameless
-        // window (2.6.8 autoresize — operator spec 7fa8c9e5).
+        // window.
         bridge.Register("window.resize", args => { window.BeginResize(Str(args, "edge") ?? ""); return null; });
     }
 
@@ -530,7 +530,7 @@ public sealed partial class LauncherCore : IDisposable
 
     /// <summary>Id of a character that still exists (the persisted per-player
     /// selection, clamped), falling back to the lowest id — never the «newest»
-    /// as a semantic (tech-spec-006 §9.2). Empty → null → default character.</summary>
+    /// as a semantic. Empty → null → default character.</summary>
     private long? ResolveSelected(IReadOnlyList<GameAccountDto> items)
     {
         if (items.Count == 0) return null;

@@ -166,7 +166,7 @@ public sealed class LauncherUpdateController : IDisposable
     }
 
     /// <summary>Fed on every status fetch — the source of launcher.version / minVersion / mirrors.</summary>
-    public void OnStatus(JalsaRen.Launcher.Services.Api.LauncherStatusDto status)
+    public void OnStatus(LauncherStatusDto status)
     {
         var l = status.Launcher;
         lock (_sync)
@@ -272,7 +272,7 @@ public sealed class LauncherUpdateController : IDisposable
                  ex is System.Net.Http.HttpRequestException or System.Net.Http.HttpIOException ? new UpdateException("network", ex.Message, ex) :
                  ex is TaskCanceledException ? new UpdateException("network", "Timeout: " + ex.Message, ex) :
                  ex is System.IO.IOException or UnauthorizedAccessException ? new UpdateException("apply_failed", ex.Message, ex) :
-                 (Exception)ex);
+                 ex);
         }
         finally { lock (_sync) _running = false; Emit(true); }
     }

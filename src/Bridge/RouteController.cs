@@ -40,7 +40,7 @@ public sealed partial class RouteController
             // The flag is set before the probe task starts, so the view returned just below
             // already reports measuring; Task.Run may not have begun yet. The probe itself runs in
             // the background and reports later through a route.state event.
-            if (PlannerHasRelays(routing) && MeasuresStale(routing))
+            if (RoutePlanner.HasRelays(routing) && MeasuresStale(routing))
             {
                 lock (_sync)
                 {
@@ -95,8 +95,6 @@ public sealed partial class RouteController
         }
     }
 
-    private static bool PlannerHasRelays(RoutingDto r) => RoutePlanner.HasRelays(r);
-
     private async Task<RoutingDto> GetRoutingAsync(CancellationToken ct, bool force)
     {
         // The cached routing is reused for RoutingTtl (5 minutes) unless force is set.
@@ -148,9 +146,8 @@ public sealed partial class RouteController
 
             var results = await Task.WhenAll(routing.Routes.Select(async r =>
             {
-                var id = r.Id;
                 var (ip, ms) = await RouteProbe.MeasureAsync(r, timeout, attempts, ct);
-                return (id, (ip, ms));
+                return (r.Id, (ip, ms));
             }).ToList());
 
             foreach (var (id, (ip, ms)) in results)
@@ -163,11 +160,10 @@ public sealed partial class RouteController
 
             Log.Info("Route: measured " + string.Join(", ", routing.Routes.Select(r =>
             {
-                var id = r.Id;
                 var m = MeasuredMs().GetValueOrDefault(r.Id);
                 // Example: a relay measured at 42 ms with ExtraMs 15 logs "id=42ms+15". A direct
                 // route logs "id=42ms".
-                return $"{id}={(m is { } x ? $"{x}ms{(r.Direct ? "" : $"+{r.ExtraMs}")}" : "no answer")}";
+                return $"{r.Id}={(m is { } x ? $"{x}ms{(r.Direct ? "" : $"+{r.ExtraMs}")}" : "no answer")}";
             })));
         }
         finally
