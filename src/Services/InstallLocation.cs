@@ -83,7 +83,7 @@ public static class InstallLocation
         or LaunchLocation.Temp or LaunchLocation.ZipTemp or LaunchLocation.Public
         or LaunchLocation.Downloads;
 
-    // The dir we offer when step 3 appears: <system drive>\Games\JalsaRen when that
+    // The dir we offer for the install: <system drive>\Games\JalsaRen when that
     // volume is writable, else <LocalAppData>\Programs\JalsaRen (per-user, no UAC).
     // The probe is a callback so the tests can say "writable" and "locked" without
     // touching a real drive.

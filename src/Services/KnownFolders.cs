@@ -30,23 +30,23 @@ public sealed record KnownFolders
     /// </summary>
     public static KnownFolders Current()
     {
-        var home = Sp(Environment.SpecialFolder.UserProfile);
+        var home = FolderPath(Environment.SpecialFolder.UserProfile);
 
         var desktops = new List<string>
         {
-            Sp(Environment.SpecialFolder.DesktopDirectory),
+            FolderPath(Environment.SpecialFolder.DesktopDirectory),
             // The user desktop merges into this one; on some profiles it is the
             // whole truth.
-            Sp(Environment.SpecialFolder.CommonDesktopDirectory),
+            FolderPath(Environment.SpecialFolder.CommonDesktopDirectory),
         };
         // The profile's own Desktop folder counts too, whatever the shell reports.
         if (home.Length > 0) desktops.Add(Path.Combine(home, "Desktop"));
 
         var systemDirs = new List<string>
         {
-            Sp(Environment.SpecialFolder.ProgramFiles),
-            Sp(Environment.SpecialFolder.ProgramFilesX86),
-            Sp(Environment.SpecialFolder.Windows),
+            FolderPath(Environment.SpecialFolder.ProgramFiles),
+            FolderPath(Environment.SpecialFolder.ProgramFilesX86),
+            FolderPath(Environment.SpecialFolder.Windows),
         };
         // A launcher running under WOW64 is handed the 32-bit view as ProgramFiles,
         // and an installer it starts lands at the native path anyway.
@@ -69,16 +69,16 @@ public sealed record KnownFolders
             OneDrive = new[] { EnvVar("OneDrive"), EnvVar("OneDriveConsumer"), EnvVar("OneDriveCommercial") }
                        .OfType<string>().ToList(),
             SystemDirs = systemDirs.Where(s => s.Length > 0).ToList(),
-            LocalAppData = Sp(Environment.SpecialFolder.LocalApplicationData),
+            LocalAppData = FolderPath(Environment.SpecialFolder.LocalApplicationData),
             UserProfile = home.Length > 0 ? home : null!,
-            SystemDrive = Path.GetPathRoot(Sp(Environment.SpecialFolder.Windows)) is { Length: > 0 } d
+            SystemDrive = Path.GetPathRoot(FolderPath(Environment.SpecialFolder.Windows)) is { Length: > 0 } d
                 ? d : "C:\\",
         };
     }
 
     // Environment.GetFolderPath without checking that the folder exists: reading a
     // path must not depend on, or touch, what is on disk.
-    internal static string Sp(Environment.SpecialFolder folder) =>
+    internal static string FolderPath(Environment.SpecialFolder folder) =>
         Environment.GetFolderPath(folder, Environment.SpecialFolderOption.DoNotVerify);
 
     // Unset and empty variables both collapse to null here, once.

@@ -22,13 +22,13 @@ public static class LauncherTheme
     // The user's pick (settings.json) first, then the install's config default,
     // then the default look.
     public static string Resolve(string? user, string? config) =>
-        LauncherTheme.Normalize(user) ?? LauncherTheme.Normalize(config) ?? LauncherTheme.Default;
+        Normalize(user) ?? Normalize(config) ?? Default;
 
     // The window's own colour -- what shows before the page paints, which with the
     // transparency removed is the only thing ever seen of the corners -- and the
     // exit fade's target. Solid, like the site's card and modal surfaces.
     public static (byte R, byte G, byte B) WindowBackground(string? theme) =>
-        (LauncherTheme.Normalize(theme) ?? LauncherTheme.Default) switch
+        (Normalize(theme) ?? Default) switch
         {
             "steel" => (0x0a, 0x0f, 0x17),
             "azure" => (0x03, 0x09, 0x18),

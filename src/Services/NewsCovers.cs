@@ -41,11 +41,11 @@ public sealed class NewsCovers : IDisposable
         if (_memory.TryGetValue(url, out var hit))
             return hit;
 
-        var baked = await LoadAsync(uri, ct);
+        var dataUrl = await LoadAsync(uri, ct);
         // Only a success is worth remembering; a miss may just be a mirror coming up.
-        if (baked != null)
-            _memory[url] = baked;
-        return baked;
+        if (dataUrl != null)
+            _memory[url] = dataUrl;
+        return dataUrl;
     }
 
     private static bool AllowedScheme(Uri uri) =>

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Security;
 using System.Text.Json;
+using JalsaRen.Launcher.Services.Update;
 
 namespace JalsaRen.Launcher.Services;
 
@@ -55,7 +56,7 @@ public static class SelfInstaller
                 File.Exists(srcSettings) ? File.ReadAllText(srcSettings) : null));
         // The marker is written even when the launcher was kept. Its presence is what stops a
         // later cleanup from deleting this folder.
-        File.WriteAllText(Path.Combine(target, "r2o.installed"), JsonSerializer.Serialize(
+        File.WriteAllText(Path.Combine(target, InstallLocation.MarkerFile), JsonSerializer.Serialize(
             new { kind = "launcher", version = r.Version, from = r.SourceDir, at = DateTime.UtcNow.ToString("O") }));
 
         var movedClient = false;
@@ -63,7 +64,7 @@ public static class SelfInstaller
         // are already written here, so a failed move leaves the launcher installed.
         if (r.MoveClientFrom is { } moveFrom && GameLauncher.ClientExists(moveFrom))
         {
-            var moveTo = Path.Combine(target, "Game");
+            var moveTo = Path.Combine(target, InstallLocation.GameDirName);
             var prog = new Progress<ClientMover.Progress>(p =>
                 progress?.Report(new ProgressInfo("client", p.BytesDone, p.BytesTotal)));
             ClientMover.Move(moveFrom, moveTo, prog, ct);
@@ -89,7 +90,7 @@ public static class SelfInstaller
         string? desktopDir, string? programsDir)
     {
         // This overwrites any marker already in the folder.
-        File.WriteAllText(Path.Combine(baseDir, "r2o.installed"), JsonSerializer.Serialize(
+        File.WriteAllText(Path.Combine(baseDir, InstallLocation.MarkerFile), JsonSerializer.Serialize(
             new { kind = "launcher-keep", version, at = DateTime.UtcNow.ToString("O") }));
         var shortcuts = new List<string>();
         foreach (var root in new[] { desktopDir, programsDir }.OfType<string>())
@@ -117,13 +118,13 @@ public static class SelfInstaller
             // installed.
             if (old.Equals(InstallLocation.Normalize(newDir), StringComparison.OrdinalIgnoreCase)) return;
             // an installed folder is some other install's consent — never touch it
-            if (File.Exists(Path.Combine(old, "r2o.installed"))) return;
-            var exe = Path.Combine(old, "JalsaRen.Launcher.exe");
+            if (File.Exists(Path.Combine(old, InstallLocation.MarkerFile))) return;
+            var exe = Path.Combine(old, SelfUpdater.ExeName);
             if (!File.Exists(exe)) return;
             // our exe almost certainly still runs — wait for it to free up, then drop all of its
             // update leftovers (exe.update.new etc.)
             for (var i = 0; i < 20 && !TryDelete(exe); i++) Thread.Sleep(500);
-            foreach (var stale in Directory.EnumerateFiles(old, "JalsaRen.Launcher.exe" + ".*")) TryDelete(stale);
+            foreach (var stale in Directory.EnumerateFiles(old, SelfUpdater.ExeName + ".*")) TryDelete(stale);
             TryDelete(Path.Combine(old, "launcher.json"));
             // ui/ goes only when it holds the bundled pages and the launcher's own i18n
             var ui = Path.Combine(old, "ui");
@@ -150,18 +151,17 @@ public static class SelfInstaller
     {
         try
         {
-            using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(
-                @"Software\Microsoft\Windows\CurrentVersion\Uninstall\{A3198894-F885-45F5-A7E5-6056F7AEC2EC}_is1");
+            using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(InstallLocation.UninstallKey);
             // The registry entry counts only if the exe is actually at that location.
             if (key?.GetValue("InstallLocation") is string loc && loc.Length > 0
-                && File.Exists(Path.Combine(loc, "JalsaRen.Launcher.exe")))
+                && File.Exists(Path.Combine(loc, SelfUpdater.ExeName)))
                 return InstallLocation.Normalize(loc);
         }
         catch (Exception ex) when (ex is SecurityException or IOException or UnauthorizedAccessException) { }
         // The fallback needs both the exe and the marker, so a bare copy of the exe is not
         // reported as an install.
-        if (!File.Exists(Path.Combine(recommendedDir, "JalsaRen.Launcher.exe"))
-            || !File.Exists(Path.Combine(recommendedDir, "r2o.installed"))) return null;
+        if (!File.Exists(Path.Combine(recommendedDir, SelfUpdater.ExeName))
+            || !File.Exists(Path.Combine(recommendedDir, InstallLocation.MarkerFile))) return null;
         return recommendedDir;
     }
 

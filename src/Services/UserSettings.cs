@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using JalsaRen.Launcher.Services.Update;
 
 namespace JalsaRen.Launcher.Services;
 
@@ -16,17 +17,14 @@ public sealed class UserSettings
     public string? Theme { get; set; }
     public string? GameLanguage { get; set; }
     public bool? MinimizeOnLaunch { get; set; }
-    /// <summary>
-    /// Written with the full namespace.
-    /// </summary>
-    public List<JalsaRen.Launcher.Services.Update.UpdateMirror>? UpdateMirrors { get; set; }
+    public List<UpdateMirror>? UpdateMirrors { get; set; }
     // accountId -> nl_id of the selected game account; present only once a user
     // has actually made a selection, so "nothing picked yet" is distinguishable
     // from "picked account null".
     public Dictionary<string, long>? SelectedGameAccounts { get; set; }
     // Client dirs we've found before (per-user), in move-suggestion order.
     public List<string>? KnownClientDirs { get; set; }
-    // Client dirs the user pressed No on for the step-3 suggestion.
+    // Client dirs the user pressed No on for the move suggestion.
     public List<string>? DeclinedClientDirs { get; set; }
     // Install dir the install offer was dismissed for.
     public string? InstallOfferDismissedFor { get; set; }

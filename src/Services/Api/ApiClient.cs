@@ -234,7 +234,7 @@ public sealed class ApiClient : IDisposable
         // client.
         request.Headers.AcceptLanguage.Add(new StringWithQualityHeaderValue(_language()));
 
-        var sw = Stopwatch.GetTimestamp();
+        var started = Stopwatch.GetTimestamp();
         HttpResponseMessage response;
         try
         {
@@ -254,7 +254,7 @@ public sealed class ApiClient : IDisposable
         using (response)
         {
             var status = (int)response.StatusCode;
-            var ms = (long)Stopwatch.GetElapsedTime(sw).TotalMilliseconds;
+            var ms = (long)Stopwatch.GetElapsedTime(started).TotalMilliseconds;
 
             if (response.IsSuccessStatusCode)
             {
@@ -293,10 +293,10 @@ public sealed class ApiClient : IDisposable
             // delta form is used, and fractions are truncated (2.9 s becomes 2).
             var retry = err?.RetryAfterSec ?? (int?)response.Headers.RetryAfter?.Delta?.TotalSeconds;
             Log.Warn($"API {method} {path}: {status} {code} ({ms} ms)");
-            // The message falls back to the reason phrase and then to the code. messageClause
+            // The message falls back to the reason phrase and then to the code. serverMessage
             // carries only the server's own message.
             throw new ApiException(code, err?.Message ?? response.ReasonPhrase ?? code, status, retry, err?.AttemptsLeft,
-                messageClause: err?.Message);
+                serverMessage: err?.Message);
         }
     }
 

@@ -237,10 +237,10 @@ public sealed partial class MockApiHandler : HttpMessageHandler
             var items = master.Accounts.OrderBy(a => a.Number).Select(a =>
             {
                 var own = !empty && a.Number == 1 ? 250 : 0; // sub #1 has some earnings
-                return new { id = a.Id, number = a.Number, label = a.Label, own = own, effective = shared + own };
+                return new { id = a.Id, number = a.Number, label = a.Label, own, effective = shared + own };
             }).ToArray();
             return Ok(HttpStatusCode.OK, new { currency = "coin", scale = 1,
-                total = shared + items.Sum(a => a.own), shared = shared, accounts = items });
+                total = shared + items.Sum(a => a.own), shared, accounts = items });
         }
     }
 
@@ -261,7 +261,7 @@ public sealed partial class MockApiHandler : HttpMessageHandler
         var method = Str(body, "method") ?? "";
         // The second value is the minimum number of coins for the method. An empty currency marks
         // an unknown method.
-        var (ccy, minor) = method switch
+        var (ccy, minCoins) = method switch
         {
             "sbp" => ("RUB", 100L),
             "card_ru" => ("RUB", 100L),
@@ -270,7 +270,7 @@ public sealed partial class MockApiHandler : HttpMessageHandler
             _ => ("", 0L)
         };
         if (ccy == "") return Error(HttpStatusCode.BadRequest, "invalid_method", "Unknown method");
-        if (coins < minor || coins > 100000)
+        if (coins < minCoins || coins > 100000)
             return Error(HttpStatusCode.BadRequest, "invalid_amount", "Amount out of range");
         // EUR converts with integer division and must land in 500..60000 minor units. 450 coins
         // gives 45000/90 = 500 and 54000 coins gives 60000, so the EUR window is 450..54000 coins;

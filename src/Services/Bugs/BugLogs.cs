@@ -147,10 +147,10 @@ public static class BugLogs
 
         if (!string.IsNullOrWhiteSpace(clientDir))
         {
-            var vm = Tail(Path.Combine(clientDir, "env", "R2Client.log"), ClientTailBytes, gameLanguage);
-            if (vm != null && vm.Length > 0)
+            var clientLog = Tail(Path.Combine(clientDir, "env", "R2Client.log"), ClientTailBytes, gameLanguage);
+            if (clientLog != null && clientLog.Length > 0)
                 list.Add(new BugLog("client_log", "r2client.log",
-                    LogScrub.Clean(vm, userName)));
+                    LogScrub.Clean(clientLog, userName)));
 
             var ext = Tail(Path.Combine(clientDir, "r2o_client.log"), ClientTailBytes, gameLanguage);
             if (ext != null && ext.Length > 0)

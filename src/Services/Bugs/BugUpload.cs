@@ -32,7 +32,7 @@ public static class BugUpload
     /// <summary>
     /// 15 MB = 15,728,640 bytes, summed over every part including logs and system, but not meta.
     /// </summary>
-    public const long MaxTotalBytes = 15L * 1024 * 1024; // 15MB
+    public const long MaxTotalBytes = 15L * 1024 * 1024;
     public const int TitleMin = 3, TitleMax = 120;
     public const int TextMin = 3, TextMax = 4000;
 

@@ -98,13 +98,13 @@ public static class RoutePlanner
         }
 
         if (bestRelay is null) return direct;
-        var direct_ms = Estimate(direct, measured.GetValueOrDefault(direct.Id));
+        var directEstimate = Estimate(direct, measured.GetValueOrDefault(direct.Id));
         // Direct probed but unreachable (key present, value null) gives the best relay; direct
         // never probed gives direct.
-        if (direct_ms is null) return measured.ContainsKey(direct.Id) ? bestRelay : direct;  // no probe — go as before
+        if (directEstimate is null) return measured.ContainsKey(direct.Id) ? bestRelay : direct;
         // A relay wins only by more than the margin: relay 60, margin 15, direct 80 gives 75 < 80,
         // so the relay; with direct at 70 it stays direct. A negative margin counts as 0.
-        return bestEstimate + Math.Max(0, routing.AutoMarginMs) < direct_ms ? bestRelay : direct;
+        return bestEstimate + Math.Max(0, routing.AutoMarginMs) < directEstimate ? bestRelay : direct;
     }
 
     /// <summary>Whether the client module contains the variable's name in ASCII.</summary>
@@ -126,7 +126,7 @@ public static class RoutePlanner
             .Select(ip => ip!).Distinct().Take(MaxServerIps).ToList();
         if (ips.Count == 0) { why = "no server addresses"; return null; }
         // A relay equal to one of the servers would map that server onto itself.
-        if (ips.Any(s => s.Equals(relayIp)) || IPAddress.IsLoopback(relayIp)) { why = "relay address is the game server or loopback (A-20)"; return null; }
+        if (ips.Any(s => s.Equals(relayIp)) || IPAddress.IsLoopback(relayIp)) { why = "relay address is the game server or loopback"; return null; }
         if (relay.ChannelPort is <= 0 or > 65535 || relay.FieldPort is <= 0 or > 65535) { why = "bad relay ports"; return null; }
 
         var sb = new StringBuilder("v1;id=").Append(relay.Id);

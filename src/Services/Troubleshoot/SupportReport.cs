@@ -40,10 +40,10 @@ public static class SupportReport
 
         if (!string.IsNullOrWhiteSpace(clientDir))
         {
-            AddFile(items, "client_log", "client/R2Client.log", Path.Combine(clientDir!, "env", "R2Client.log"));
-            AddFile(items, "frost_log", "client/frostUpdater.log", Path.Combine(clientDir!, "Frost", "frostUpdater.log"));
-            AddFile(items, "frost_log", "client/frostStatic.log", Path.Combine(clientDir!, "Frost", "frostStatic.log"));
-            AddFile(items, "client_version", "client/r2.ver", Path.Combine(clientDir!, "r2.ver"));
+            AddFile(items, "client_log", "client/R2Client.log", Path.Combine(clientDir, "env", "R2Client.log"));
+            AddFile(items, "frost_log", "client/frostUpdater.log", Path.Combine(clientDir, "Frost", "frostUpdater.log"));
+            AddFile(items, "frost_log", "client/frostStatic.log", Path.Combine(clientDir, "Frost", "frostStatic.log"));
+            AddFile(items, "client_version", "client/r2.ver", Path.Combine(clientDir, "r2.ver"));
         }
 
         var n = 0;
@@ -56,7 +56,7 @@ public static class SupportReport
         }
 
         if (!string.IsNullOrWhiteSpace(diagnosticsText))
-            items.Add(Text("diagnostics", "diagnostics.txt", diagnosticsText!));
+            items.Add(Text("diagnostics", "diagnostics.txt", diagnosticsText));
         items.Add(Text("system", "system.txt", systemText));
 
         // No entry whose name holds a forbidden word goes into the report.

@@ -160,34 +160,34 @@ public sealed partial class ClientUpdater
         {
             // Each mirror's failure is captured so that one dead mirror cannot abort the others.
             // The index is kept for Prefer below.
-            try { return (i, await FetchFromAsync(s, fresh: true, ct), (Exception?)null); }
+            try { return (Index: i, Signed: await FetchFromAsync(s, fresh: true, ct), Error: (Exception?)null); }
             catch (Exception ex) { return (i, null, ex); }
         }));
         // Exceptions are swallowed per mirror, so cancellation has to be rethrown here explicitly.
         ct.ThrowIfCancellationRequested();
         // Take the newest manifest any mirror served and prefer that mirror from now on.
-        (int I, SignedManifest F)? best = null;
+        (int Index, SignedManifest Signed)? best = null;
         foreach (var r in results)
         {
-            var m = r.Item2;
-            if (m is not null && (best is null || ClientVersionWatch.IsNewer(m.Manifest.Version, best.Value.F.Manifest.Version)))
-                best = (r.Item1, m);
+            var m = r.Signed;
+            if (m is not null && (best is null || ClientVersionWatch.IsNewer(m.Manifest.Version, best.Value.Signed.Manifest.Version)))
+                best = (r.Index, m);
         }
         if (best is not null)
         {
-            if (best.Value.I != mirrors.Current)
-                Info?.Invoke($"Manifest {best.Value.F.Manifest.Version}: freshest on mirror #{best.Value.I + 1}, using it");
-            mirrors.Prefer(best.Value.I);
-            return (best.Value.F, null);
+            if (best.Value.Index != mirrors.Current)
+                Info?.Invoke($"Manifest {best.Value.Signed.Manifest.Version}: freshest on mirror #{best.Value.Index + 1}, using it");
+            mirrors.Prefer(best.Value.Index);
+            return (best.Value.Signed, null);
         }
         // A signature miss is preferred over other mirror errors, because it is the one the caller
         // retries.
-        var sigMiss = results.Select(r => r.Item3).OfType<UpdateException>().FirstOrDefault(e => e.Code == "manifest_signature");
+        var sigMiss = results.Select(r => r.Error).OfType<UpdateException>().FirstOrDefault(e => e.Code == "manifest_signature");
         if (sigMiss is not null) return (null, sigMiss);
         // Every mirror failed without a signature miss, so the first mirror's exception is
-        // rethrown with its original stack. Item3 is non-null here because a mirror without a
+        // rethrown with its original stack. Error is non-null here because a mirror without a
         // manifest always caught an exception.
-        System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(results[0].Item3!);
+        System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(results[0].Error!);
         throw new InvalidOperationException(); // unreachable: Throw above always throws
     }
 
@@ -337,7 +337,7 @@ public sealed partial class ClientUpdater
             or "hash_mismatch" or "file_locked",
         HttpRequestException => true,
         // read-only / temporarily held by an AV or indexer: wait and retry
-        IOException io => IoFailure.Classify(io) == "file_locked",
+        IOException io => IoFailure.Classify(io) == IoFailure.Locked,
         _ => false,
     };
 

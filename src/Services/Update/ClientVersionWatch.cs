@@ -56,11 +56,11 @@ public sealed class ClientVersionWatch
             seen = _seen;
         }
 
-        var sig = System.Text.Encoding.ASCII.GetString(await source.GetBytesAsync("manifest.json.sig", ct)).Trim();
+        var sig = System.Text.Encoding.ASCII.GetString(await source.GetBytesAsync(ClientUpdater.SignatureName, ct)).Trim();
         // An empty, known or already checked signature skips the manifest download.
         if (sig.Length == 0 || sig == knownSig || sig == seen) return Newer;
 
-        byte[] bytes = await source.GetBytesAsync("manifest.json", ct);
+        byte[] bytes = await source.GetBytesAsync(ClientUpdater.ManifestName, ct);
         ClientManifest m;
         try { m = ClientManifest.ParseVerified(bytes, sig, publicKeySpkiBase64); }
         catch (UpdateException e) when (e.Code == "manifest_signature") {

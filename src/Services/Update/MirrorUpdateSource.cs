@@ -151,7 +151,7 @@ public sealed class MirrorUpdateSource : IUpdateSource
                 throw new UpdateException("network", $"{relative}: {network.Message}; mirror {index + 1}: {ex.Message}", network);
             }
         }
-        throw network ?? throw new UpdateException("network", relative + ": no source responded");
+        throw network ?? new UpdateException("network", relative + ": no source responded");
     }
 
     /// <remarks>

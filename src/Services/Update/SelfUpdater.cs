@@ -151,7 +151,7 @@ public sealed class SelfUpdater
         Directory.CreateDirectory(staged.FilesDir);
         // The ready marker is removed first and rewritten only after VerifyStaged. A run
         // interrupted anywhere in between leaves no marker, and FindReady skips that folder.
-        TryDelete(Path.Combine(dir, ReadyMarker));          // re-staging: the marker is rewritten last
+        TryDelete(Path.Combine(dir, ReadyMarker));
         WriteAtomic(manifestPath, signed.Bytes);
         WriteAtomic(Path.Combine(dir, "manifest.json.sig"), Encoding.ASCII.GetBytes(signed.Signature));
 
@@ -160,7 +160,7 @@ public sealed class SelfUpdater
 
         // This checks every staged file against the manifest, including files kept from an earlier
         // run.
-        VerifyStaged(staged, ct);                           // every staged file must match the manifest
+        VerifyStaged(staged, ct);
         File.WriteAllText(Path.Combine(dir, ReadyMarker), manifest.Version);
         // Older or abandoned stagings are removed only after this one is complete.
         DeleteStages(keep: manifest.Version);
@@ -279,7 +279,7 @@ public sealed class SelfUpdater
             return StartupDecision.PendingConfirm;
         }
         // The old exe is running while the journal still expects the new one.
-        if (p.FromVersion == CurrentVersion)            // the old version is running with an update still pending
+        if (p.FromVersion == CurrentVersion)
             return StartupDecision.Interrupted;
         return StartupDecision.Normal;                  // unrelated (e.g. a manual exe swap): do not guess
     }

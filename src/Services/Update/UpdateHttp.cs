@@ -27,14 +27,13 @@ public static class UpdateHttp
             EnableMultipleHttp2Connections = true,
         };
 
-        var http = new HttpClient(handler, disposeHandler: true)
+        return new HttpClient(handler, disposeHandler: true)
         {
             // Overall request limit; body downloads are guarded by the stall timeout.
             Timeout = TimeSpan.FromSeconds(60),
             DefaultRequestVersion = HttpVersion.Version20,
             DefaultVersionPolicy = HttpVersionPolicy.RequestVersionOrLower,
         };
-        return http;
     }
 }
 
@@ -112,8 +111,7 @@ public sealed class HttpUpdateSource(HttpClient http, Uri baseUri) : IUpdateSour
 
         using var buffer = new MemoryStream();
         {
-            var body = await resp.Content.ReadAsStreamAsync(ct);
-            await using var _ = body;
+            await using var body = await resp.Content.ReadAsStreamAsync(ct);
 
             await CopyAsync(body, buffer, _ => { }, ct, StallTimeout);
         }
@@ -167,8 +165,7 @@ public sealed class HttpUpdateSource(HttpClient http, Uri baseUri) : IUpdateSour
             // On resume this appends. After truncation the position is 0, so the full body is
             // written from the start.
             destination.Seek(0, SeekOrigin.End);
-            var body = await resp.Content.ReadAsStreamAsync(ct);
-            await using var _ = body;
+            await using var body = await resp.Content.ReadAsStreamAsync(ct);
 
             await CopyAsync(body, destination, onBytes, ct, StallTimeout);
             return true;
@@ -192,8 +189,7 @@ public sealed class HttpUpdateSource(HttpClient http, Uri baseUri) : IUpdateSour
             throw new UpdateException("retry", $"{relative}: Content-Range {resp.Content.Headers.ContentRange} != {from}-");
         using var buffer = new MemoryStream(length);
         {
-            var body = await resp.Content.ReadAsStreamAsync(ct);
-            await using var _ = body;
+            await using var body = await resp.Content.ReadAsStreamAsync(ct);
             await CopyAsync(body, buffer, _ => { }, ct, StallTimeout);
         }
         // A body of the wrong size, e.g. a truncated stream, is never returned.
