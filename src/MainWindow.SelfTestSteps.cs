@@ -24,7 +24,7 @@ public partial class MainWindow : Window, IWindowHost
         Closing += OnClosing;
         Closed += (_, _) =>
         {
-            Core.Dispose();
+            _core.Dispose();
             FileLogSink.Close();
         };
     }

@@ -66,8 +66,6 @@ public partial class MainWindow : Window, IWindowHost
         Content = Root;
     }
 
-    private LauncherCore Core => _core;
-
     /// <summary>
     /// The browser (its data under DataDir, ui/ mapped to HostName) with the bridge attached, then
     /// the page. A self-test run is prepared before the page starts and runs once it has loaded.
